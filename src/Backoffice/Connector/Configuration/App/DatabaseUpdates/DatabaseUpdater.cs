@@ -119,7 +119,7 @@ namespace Backoffice.Connector.Configuration.App.DatabaseUpdates
 
             CheckMigrationTable();
 
-            var query = new SqlCommand("Select Major, Minor, Revision, Updated from lorlaVelMigrations order by Major, Minor, Revision", _connection);
+            var query = new SqlCommand("Select Major, Minor, Revision, Updated from bLoyalMigrations order by Major, Minor, Revision", _connection);
 
             using (var reader = query.ExecuteReader())
             {
@@ -141,7 +141,7 @@ namespace Backoffice.Connector.Configuration.App.DatabaseUpdates
         {
             // The table is created by CreateMigrationTable if this count is zero; with a
             // case-insensitive collation the differing letter case of the name still matches.
-            var query = new SqlCommand("Select Count(*) from sys.tables where name = 'lorlavelMigrations'", _connection);
+            var query = new SqlCommand("Select Count(*) from sys.tables where name = 'bloyalMigrations'", _connection);
             var result = Convert.ToInt32(query.ExecuteScalar());
             if (result == 0)
             {
@@ -153,7 +153,7 @@ namespace Backoffice.Connector.Configuration.App.DatabaseUpdates
         {
             // Minor and Revision default to 0 and Updated to the current server time, so a row
             // inserted with only Major is still complete.
-            var query = new SqlCommand("Create Table lorlaVelMigrations (Major int not null, Minor int not null default 0, Revision int not null default 0,  Updated DateTime2 not null default GETDATE())", _connection);
+            var query = new SqlCommand("Create Table bLoyalMigrations (Major int not null, Minor int not null default 0, Revision int not null default 0,  Updated DateTime2 not null default GETDATE())", _connection);
             query.ExecuteNonQuery();
         }
 
@@ -179,7 +179,7 @@ CREATE PROCEDURE [dbo].[USER_BEFORE_PS_TE_COMMIT_DOC]
 
 AS
 BEGIN
-	exec lorlaVel_BEFORE_PS_TE_COMMIT_DOC @DocID, @DocAction;
+	exec bLoyal_BEFORE_PS_TE_COMMIT_DOC @DocID, @DocAction;
 End";
         }
 
@@ -191,7 +191,7 @@ CREATE PROCEDURE [dbo].[USER_AFTER_PS_TE_COMMIT_DOC]
 
 AS
 BEGIN
-	exec lorlavel_AFTER_PS_TE_COMMIT_DOC @DocID, @DocAction;
+	exec bloyal_AFTER_PS_TE_COMMIT_DOC @DocID, @DocAction;
 End";
         }
         private string UserAfterUncommitStoredProcedure { get => $@"
@@ -202,7 +202,7 @@ CREATE PROCEDURE [dbo].[USER_AFTER_PS_TE_UNCOMMIT_DOC]
 
 AS
 BEGIN
-	exec lorlavel_AFTER_PS_TE_UNCOMMIT_DOC @DocID, @DocAction;
+	exec bloyal_AFTER_PS_TE_UNCOMMIT_DOC @DocID, @DocAction;
 End";
         }
 
