@@ -8,6 +8,8 @@ app=src/HQ/Connector/Configuration/App/bin/Debug/net48/HQ.Connector.Configuratio
 
 mono stubs/LoyaltyService/bin/Debug/net48/LoyaltyService.exe "${LOYALTY_PORT:-5100}" &
 standins=$!
+mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe "${SQL_PORT:-14330}" &
+standins="$standins $!"
 trap 'kill $standins 2>/dev/null' EXIT
 
 if [ -n "${DISPLAY:-}" ]; then

@@ -15,11 +15,17 @@ namespace HQ.Connector.Configuration.App.Tests
                 .OrderBy(v => v)
                 .ToArray();
 
-            Assert.Equal(new[]
+            Assert.Equal(AllVersions(), versions);
+        }
+
+        /// <summary>The versions of the 16 bundled migrations, in text order.</summary>
+        internal static string[] AllVersions()
+        {
+            return new[]
             {
                 "1.0.0", "1.0.1", "1.0.2", "1.0.3", "1.0.4", "1.0.5", "1.0.6", "1.0.7", "1.0.8", "1.0.9",
                 "1.1.10", "1.1.5", "1.1.6", "1.1.7", "1.1.8", "1.1.9"
-            }, versions);
+            };
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using LoyaltyService;
+using SqlServer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -10,7 +11,7 @@ using Xunit;
 namespace HQ.Connector.Configuration.App.Tests
 {
     /// <summary>
-    /// The stand-ins that the window's tests talk to, started once on free ports of 127.0.0.1.
+    /// The stand-ins that the tests talk to, on free ports of 127.0.0.1.
     /// </summary>
     internal static class StandIns
     {
@@ -20,6 +21,22 @@ namespace HQ.Connector.Configuration.App.Tests
             service.Start();
             return service;
         });
+
+        /// <summary>The seed script's login for SQL Server Authentication.</summary>
+        public const string SqlUser = "sa", SqlPassword = "Store#2026";
+
+        /// <summary>A new SQL Server stand-in holding the seed script's STORE database, for one test.</summary>
+        public static TdsServer SqlServer()
+        {
+            var server = new TdsServer(FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.sql"), null);
+            server.Start();
+            return server;
+        }
+
+        public static string DataSource(TdsServer server) => "127.0.0.1," + server.Port;
+
+        public static string ConnectionString(TdsServer server, string password = SqlPassword) =>
+            $"Data Source={DataSource(server)};Initial Catalog=STORE;User ID={SqlUser};Password={password}";
 
         /// <summary>The Domain URL that points the window at the loyalty service stand-in.</summary>
         public static string LoyaltyUrl => Loyalty.Value.BaseUrl.TrimEnd('/');

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Data.SqlClient;
 using System.Net.Http;
 using System.Windows.Forms;
 using HQ.Connector.Configuration.App.Helper;
@@ -22,6 +23,15 @@ namespace HQ.Connector.Configuration.App.Tests
             driver.Type("txtLoginDomain", loginDomain);
             driver.Type("txtApiKey", apiKey);
             driver.Type("domainUrltxt", StandIns.LoyaltyUrl);
+        }
+
+        private static void FillDatabase(WindowDriver driver, SqlServer.TdsServer sql, string password)
+        {
+            driver.Type("txtDBDataSource", StandIns.DataSource(sql));
+            driver.Type("databaseNametxt", "STORE");
+            driver.Field<ComboBox>("authenticationComboBox").SelectedIndex = 1;
+            driver.Type("txtUserId", StandIns.SqlUser);
+            driver.Type("txtPassword", password);
         }
 
         private static void Lock(WindowDriver driver)
@@ -139,34 +149,45 @@ namespace HQ.Connector.Configuration.App.Tests
         {
             WindowDriver.OnUiThread(() =>
             {
-                using (var driver = new WindowDriver())
+                using (var sql = StandIns.SqlServer())
                 {
-                    driver.Show();
-                    FillLoyalty(driver, "acme", "acme-api-key");
-                    Lock(driver);
-                    driver.Type("txtDBDataSource", "127.0.0.1,1");
-                    driver.Type("databaseNametxt", "STORE");
-                    driver.Field<ComboBox>("authenticationComboBox").SelectedIndex = 1;
-                    driver.Type("txtUserId", "sa");
-                    driver.Type("txtPassword", "secret");
+                    using (var driver = new WindowDriver())
+                    {
+                        driver.Show();
+                        FillLoyalty(driver, "acme", "acme-api-key");
+                        Lock(driver);
+                        FillDatabase(driver, sql, StandIns.SqlPassword);
+                        driver.Click("bLoyalConfigurationBtn_Click", () => driver.Messages.Any());
+                        using (var connection = new SqlConnection(StandIns.ConnectionString(sql)))
+                        using (var command = new SqlCommand("INSERT INTO bLoyalConfiguration (bLoyalCounterpointGiftCardTenderCode, bLoyalCounterpointLoyaltyTenderCode) VALUES ('GC', 'LOY')", connection))
+                        {
+                            connection.Open();
+                            command.ExecuteNonQuery();
+                        }
 
-                    driver.Click("SaveConfigurationBtn_Click", () => driver.Window.IsDisposed);
-                }
+                        driver.Click("SaveConfigurationBtn_Click", () => driver.Window.IsDisposed);
+                    }
 
-                using (var driver = new WindowDriver())
-                {
-                    driver.Show();
-                    Assert.Equal("acme", driver.Text("txtLoginDomain"));
-                    Assert.Equal("acme-api-key", driver.Text("txtApiKey"));
-                    Assert.Equal(StandIns.LoyaltyUrl, driver.Text("domainUrltxt"));
-                    Assert.Equal("127.0.0.1,1", driver.Text("txtDBDataSource"));
-                    Assert.Equal("STORE", driver.Text("databaseNametxt"));
-                    Assert.Equal("SQL Server Authentication", driver.Text("authenticationComboBox"));
-                    Assert.Equal("sa", driver.Text("txtUserId"));
-                    Assert.Equal("secret", driver.Text("txtPassword"));
-                    Assert.Equal("Pass", driver.Text("lblbLoyalApiTestValue"));
-                    Assert.Equal("Fail", driver.Text("lblDatabaseTestPassVal"));
-                    Assert.Equal(typeof(frmConfiguration).Assembly.GetName().Version.ToString(), driver.Text("lblVersion"));
+                    var saved = _repository.Get();
+                    Assert.Equal("GC", saved.GiftCardTenderCode);
+                    Assert.Equal("LOY", saved.LoyaltyTenderCode);
+                    Assert.Equal(StandIns.ConnectionString(sql), saved.DATABASE_CONNECTION_STR);
+
+                    using (var driver = new WindowDriver())
+                    {
+                        driver.Show();
+                        Assert.Equal("acme", driver.Text("txtLoginDomain"));
+                        Assert.Equal("acme-api-key", driver.Text("txtApiKey"));
+                        Assert.Equal(StandIns.LoyaltyUrl, driver.Text("domainUrltxt"));
+                        Assert.Equal(StandIns.DataSource(sql), driver.Text("txtDBDataSource"));
+                        Assert.Equal("STORE", driver.Text("databaseNametxt"));
+                        Assert.Equal("SQL Server Authentication", driver.Text("authenticationComboBox"));
+                        Assert.Equal(StandIns.SqlUser, driver.Text("txtUserId"));
+                        Assert.Equal(StandIns.SqlPassword, driver.Text("txtPassword"));
+                        Assert.Equal("Pass", driver.Text("lblbLoyalApiTestValue"));
+                        Assert.Equal("Pass", driver.Text("lblDatabaseTestPassVal"));
+                        Assert.Equal(typeof(frmConfiguration).Assembly.GetName().Version.ToString(), driver.Text("lblVersion"));
+                    }
                 }
             });
         }
@@ -231,6 +252,98 @@ namespace HQ.Connector.Configuration.App.Tests
                     };
                     driver.Click("btnLastSyncResult_Click", () => shown != null);
                     Assert.Equal("synced 3 tickets", shown);
+                }
+            });
+        }
+    
+        [Fact]
+        public void TestDatabaseConnection_PassesWithTheRightPassword_AndShowsTheServersMessageOtherwise()
+        {
+            WindowDriver.OnUiThread(() =>
+            {
+                using (var sql = StandIns.SqlServer())
+                using (var driver = new WindowDriver())
+                {
+                    driver.Show();
+                    FillDatabase(driver, sql, "wrong");
+                    Assert.False(driver.Field<TextBox>("txtPassword").ReadOnly);
+
+                    driver.Click("testDatabaseConBtn_Click", () => driver.Messages.Any());
+                    // Mono's SqlException repeats the server's message on a second line.
+                    Assert.StartsWith("Login failed for user 'sa'.", Assert.Single(driver.Messages));
+                    Assert.Equal("Fail", driver.Text("lblDatabaseTestPassVal"));
+
+                    driver.Messages.Clear();
+                    driver.Type("txtPassword", StandIns.SqlPassword);
+                    driver.Click("testDatabaseConBtn_Click", () => driver.Messages.Any());
+                    Assert.Equal(new[] { "You have been successfully connected to the database server." }, driver.Messages);
+                    Assert.Equal("Pass", driver.Text("lblDatabaseTestPassVal"));
+
+                    driver.Field<ComboBox>("authenticationComboBox").SelectedIndex = 0;
+                    Assert.True(driver.Field<TextBox>("txtUserId").ReadOnly);
+                    Assert.True(driver.Field<TextBox>("txtPassword").ReadOnly);
+                }
+            });
+        }
+
+        [Fact]
+        public void AddbLoyalConfiguration_InstallsEveryMigrationAndHook_AndASecondRunEndsTheSame()
+        {
+            WindowDriver.OnUiThread(() =>
+            {
+                using (var sql = StandIns.SqlServer())
+                using (var driver = new WindowDriver())
+                {
+                    driver.Show();
+                    FillDatabase(driver, sql, StandIns.SqlPassword);
+
+                    driver.Click("bLoyalConfigurationBtn_Click", () => driver.Messages.Any());
+
+                    Assert.Equal(new[] { "bLoyal Configuration has been updated." }, driver.Messages);
+                    var store = sql.Server.Databases["STORE"];
+                    var versions = store.Tables["bLoyalMigrations"].Rows.Select(r => $"{r["Major"]}.{r["Minor"]}.{r["Revision"]}").OrderBy(v => v);
+                    Assert.Equal(DatabaseUpdaterTests.AllVersions(), versions);
+                    Assert.All(new[] { "IsLogging", "bLoyalCounterpointGiftCardTenderCode", "ConfigId", "bLoyalCalculateNoteProductCode", "LoggingApiUrl" },
+                        column => Assert.NotNull(store.Tables["bLoyalConfiguration"].Find(column)));
+                    Assert.All(new[] { "bLoyalCarts", "bLoyalTransactions", "bLoyalEnabledStations", "bLoyalTransactionGiftAndLoyalty" },
+                        table => Assert.True(store.Tables.ContainsKey(table)));
+                    Assert.All(new[] { "bLoyal_BEFORE_PS_TE_COMMIT_DOC", "bLoyalFindCustomer", "USER_BEFORE_PS_TE_COMMIT_DOC", "USER_AFTER_PS_TE_COMMIT_DOC", "USER_AFTER_PS_TE_UNCOMMIT_DOC" },
+                        procedure => Assert.NotNull(store.Object(procedure, "P")));
+                    Assert.NotNull(store.Tables["PS_LWY_HIST_EXT"].Find("USER_BLOYAL_CARTUID"));
+                    var firstRun = store.Describe();
+
+                    driver.Messages.Clear();
+                    driver.Click("bLoyalConfigurationBtn_Click", () => driver.Messages.Any());
+
+                    Assert.Equal(new[] { "bLoyal Configuration has been updated." }, driver.Messages);
+                    Assert.Equal(firstRun, store.Describe());
+                }
+            });
+        }
+
+        [Fact]
+        public void UninstallbLoyalConfiguration_AsksFirst_ThenRemovesWhatWasInstalled()
+        {
+            WindowDriver.OnUiThread(() =>
+            {
+                using (var sql = StandIns.SqlServer())
+                using (var driver = new WindowDriver())
+                {
+                    var seeded = sql.Server.Databases["STORE"].Describe();
+                    driver.Show();
+                    FillDatabase(driver, sql, StandIns.SqlPassword);
+                    driver.Click("bLoyalConfigurationBtn_Click", () => driver.Messages.Any());
+                    var installed = sql.Server.Databases["STORE"].Describe();
+                    driver.Messages.Clear();
+
+                    driver.Answers.Enqueue(DialogResult.No);
+                    driver.Click("uninstallBtn_Click", () => driver.Messages.Any());
+                    Assert.Equal(installed, sql.Server.Databases["STORE"].Describe());
+
+                    driver.Answers.Enqueue(DialogResult.Yes);
+                    driver.Click("uninstallBtn_Click", () => driver.Messages.Count == 3);
+                    Assert.Equal("bLoyal Configuration has been uninstalled.", driver.Messages.Last());
+                    Assert.Equal(seeded, sql.Server.Databases["STORE"].Describe());
                 }
             });
         }
