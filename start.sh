@@ -5,6 +5,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build Connector.sln -v quiet -nologo
 app=src/HQ/Connector/Configuration/App/bin/Debug/net48/HQ.Connector.Configuration.App.exe
+# The service manager's stand-in goes beside the program, where Mono loads it instead of its own.
+cp stubs/System.ServiceProcess/bin/Debug/net48/System.ServiceProcess.dll "$(dirname "$app")/"
 
 mono stubs/LoyaltyService/bin/Debug/net48/LoyaltyService.exe "${LOYALTY_PORT:-5100}" &
 standins=$!

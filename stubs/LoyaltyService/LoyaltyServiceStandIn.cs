@@ -1,7 +1,8 @@
 // Stand-in for the loyalty service (service URLs, key dispenser, context, check-in and
 // provisioning): a plain HTTP server on 127.0.0.1 that answers the calls of the client library
 // in stubs/bLoyal.Connectors. Its login domains, their API keys and key types and the connector
-// keys it knows come from a small data file (logindomains.json); what it issues lives in memory.
+// keys it knows come from a small data file (logindomains.json). The access keys and API keys it
+// issues are kept in a keys file, when one is given, so that they stay valid after a restart.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,12 +23,23 @@ namespace LoyaltyService
         private readonly Dictionary<string, LoginDomain> _accessKeys = new Dictionary<string, LoginDomain>();
         private readonly Dictionary<string, JObject> _sessions = new Dictionary<string, JObject>();
         private readonly object _sync = new object();
+        private readonly string _keysFile;
 
-        public LoyaltyServiceStandIn(int port, string dataFile)
+        public LoyaltyServiceStandIn(int port, string dataFile, string keysFile = null)
         {
             var data = JObject.Parse(File.ReadAllText(dataFile));
             _connectorKeys = new HashSet<string>(data["ConnectorKeys"].ToObject<string[]>());
             _loginDomains = data["LoginDomains"].ToObject<List<LoginDomain>>();
+            _keysFile = keysFile;
+            if (_keysFile != null && File.Exists(_keysFile))
+            {
+                var keys = JObject.Parse(File.ReadAllText(_keysFile));
+                foreach (var apiKey in keys["ApiKeys"].ToObject<Dictionary<string, string>>())
+                    Find(apiKey.Value)?.ApiKeys.Add(apiKey.Key);
+                foreach (var accessKey in keys["AccessKeys"].ToObject<Dictionary<string, string>>())
+                    if (Find(accessKey.Value) is LoginDomain domain)
+                        _accessKeys[accessKey.Key] = domain;
+            }
             BaseUrl = $"http://127.0.0.1:{port}/";
             _listener.Prefixes.Add(BaseUrl);
         }
@@ -78,6 +90,7 @@ namespace LoyaltyService
             lock (_sync)
             {
                 answer = Answer(request.HttpMethod, path, request.QueryString, body);
+                SaveKeys();
             }
 
             var response = context.Response;
@@ -177,6 +190,17 @@ namespace LoyaltyService
                 return "<html><body>Provisioning completed. You can close this page.</body></html>";
             }
             return new Refusal(404, "Not found.");
+        }
+
+        private void SaveKeys()
+        {
+            if (_keysFile == null)
+                return;
+            File.WriteAllText(_keysFile, JsonConvert.SerializeObject(new
+            {
+                ApiKeys = _loginDomains.SelectMany(d => d.ApiKeys.Select(k => new { Key = k, d.Name })).ToDictionary(k => k.Key, k => k.Name),
+                AccessKeys = _accessKeys.ToDictionary(k => k.Key, k => k.Value.Name)
+            }));
         }
 
         private static bool Is(string[] path, params string[] start)

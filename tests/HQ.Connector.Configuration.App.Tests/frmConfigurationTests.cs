@@ -347,5 +347,51 @@ namespace HQ.Connector.Configuration.App.Tests
                 }
             });
         }
+    
+        [Fact]
+        public void DataSyncService_StartShowsTheNextSyncTime_TheRefreshKeepsIt_AndStopClearsIt()
+        {
+            WindowDriver.OnUiThread(() =>
+            {
+                var services = Path.Combine(Path.GetTempPath(), "services-" + System.Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(services);
+                System.Environment.SetEnvironmentVariable("SERVICE_STANDIN_DIR", services);
+                var state = Path.Combine(services, "bLoyal.FentaLiaBackofficeConnector.service");
+                using (var sql = StandIns.SqlServer())
+                {
+                    using (var driver = new WindowDriver())
+                    {
+                        driver.Show();
+                        FillLoyalty(driver, "acme", "acme-api-key");
+                        Lock(driver);
+                        FillDatabase(driver, sql, StandIns.SqlPassword);
+                        driver.Click("SaveConfigurationBtn_Click", () => driver.Window.IsDisposed);
+                    }
+
+                    using (var driver = new WindowDriver())
+                    {
+                        driver.Show();
+                        Assert.True(driver.Field<Button>("serviceStartbtn").Enabled);
+
+                        driver.Click("serviceStartbtn_Click", () => driver.Text("lblNextSyncTimeVal") != string.Empty);
+                        Assert.Equal("Running", File.ReadAllText(state));
+                        Assert.Equal("Next Sync Time:", driver.Text("lblNextSyncTime"));
+                        Assert.True(System.DateTime.Parse(driver.Text("lblNextSyncTimeVal")) > System.DateTime.Now);
+
+                        driver.Field<Label>("lblNextSyncTimeVal").Text = string.Empty;
+                        driver.Call("timer_Elapsed", null, null);
+                        driver.PumpUntil(() => driver.Text("lblNextSyncTimeVal") != string.Empty);
+                        Assert.Equal("Next Sync Time:", driver.Text("lblNextSyncTime"));
+
+                        driver.Click("serviceStopbtn_Click", () => true);
+                        Assert.Equal("Stopped", File.ReadAllText(state));
+                        Assert.Equal(string.Empty, driver.Text("lblNextSyncTime"));
+                        Assert.Equal(string.Empty, driver.Text("lblNextSyncTimeVal"));
+                        Assert.Empty(driver.Messages);
+                    }
+                }
+                Directory.Delete(services, true);
+            });
+        }
     }
 }
