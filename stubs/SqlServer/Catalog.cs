@@ -27,7 +27,9 @@ namespace SqlServer
         public bool Identity;
         public int ColumnId;
         public Expr Default;
+        /// <summary>The default's text, as INFORMATION_SCHEMA.COLUMNS shows it, and its constraint's name when one was given.</summary>
         public string DefaultText;
+        public string DefaultName;
 
         public Column Clone() => (Column)MemberwiseClone();
     }

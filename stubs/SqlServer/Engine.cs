@@ -703,11 +703,11 @@ namespace SqlServer
                 else if (Accept("NOT")) { Expect("NULL"); column.Nullable = false; }
                 else if (Next.Is("DEFAULT") || (Next.Is("CONSTRAINT") && Peek(2).Is("DEFAULT")))
                 {
-                    if (Accept("CONSTRAINT")) column.DefaultText = "name:" + Identifier();
+                    if (Accept("CONSTRAINT")) column.DefaultName = Identifier();
                     Expect("DEFAULT");
                     int start = Next.Position;
                     column.Default = Value();
-                    column.DefaultText = (column.DefaultText ?? "") + "|(" + _sql.Substring(start, Next.Position - start).Trim() + ")";
+                    column.DefaultText = "(" + _sql.Substring(start, Next.Position - start).Trim() + ")";
                 }
                 else if (Accept("IDENTITY"))
                 {
@@ -750,11 +750,8 @@ namespace SqlServer
             table.Columns.Add(column);
             if (column.Default != null)
             {
-                var parts = column.DefaultText.Split('|');
-                var name = parts[0].StartsWith("name:") ? parts[0].Substring(5)
-                    : $"DF__{Shorten(table.Name, 9)}__{Shorten(column.Name, 5)}__{database.NewObjectId():X8}";
-                column.DefaultText = parts[1];
-                database.Objects.Add(new DbObject { Name = name, Type = "D", ObjectId = database.NewObjectId(), ParentObjectId = table.ObjectId, ParentColumnId = column.ColumnId, Definition = parts[1] });
+                var name = column.DefaultName ?? $"DF__{Shorten(table.Name, 9)}__{Shorten(column.Name, 5)}__{database.NewObjectId():X8}";
+                database.Objects.Add(new DbObject { Name = name, Type = "D", ObjectId = database.NewObjectId(), ParentObjectId = table.ObjectId, ParentColumnId = column.ColumnId, Definition = column.DefaultText });
             }
             foreach (var row in table.Rows)
                 row[column.Name] = column.Identity ? table.NextIdentity++ : Values.ToType(column.Default?.Eval(new Scope { Database = database }), column);
