@@ -109,17 +109,11 @@ namespace SqlServer
                 case "sys.tables":
                     return new View(new[] { "name:nvarchar", "object_id:int", "type:nvarchar" },
                         Tables.Values.Select(t => Row(t.Name, t.ObjectId, "U")));
-                case "sys.procedures":
-                    return new View(new[] { "name:nvarchar", "object_id:int", "type:nvarchar" },
-                        Objects.Where(o => o.Type == "P").Select(o => Row(o.Name, o.ObjectId, "P")));
                 case "sys.objects":
                 case "dbo.sysobjects":
                     return new View(new[] { "name:nvarchar", "object_id:int", "id:int", "type:nvarchar", "xtype:nvarchar", "parent_object_id:int" },
                         Tables.Values.Select(t => Row(t.Name, t.ObjectId, t.ObjectId, "U", "U", 0))
                             .Concat(Objects.Select(o => Row(o.Name, o.ObjectId, o.ObjectId, o.Type, o.Type, o.ParentObjectId))));
-                case "sys.columns":
-                    return new View(new[] { "object_id:int", "name:nvarchar", "column_id:int", "is_nullable:bit" },
-                        Tables.Values.SelectMany(t => t.Columns.Select(c => Row(t.ObjectId, c.Name, c.ColumnId, c.Nullable))));
                 case "sys.indexes":
                     return new View(new[] { "object_id:int", "name:nvarchar", "type:int", "is_primary_key:bit" },
                         Indexes.Select(i => Row(i.Table.ObjectId, i.Name, i.Clustered ? 1 : 2, i.PrimaryKey)));
@@ -129,9 +123,6 @@ namespace SqlServer
                 case "sys.default_constraints":
                     return new View(new[] { "name:nvarchar", "object_id:int", "parent_object_id:int", "parent_column_id:int", "definition:nvarchar" },
                         Objects.Where(o => o.Type == "D").Select(o => Row(o.Name, o.ObjectId, o.ParentObjectId, o.ParentColumnId, o.Definition)));
-                case "sys.types":
-                    return new View(new[] { "name:nvarchar", "is_user_defined:bit" },
-                        Types.Keys.Select(t => Row(t, true)));
                 case "information_schema.tables":
                     return new View(new[] { "TABLE_CATALOG:nvarchar", "TABLE_SCHEMA:nvarchar", "TABLE_NAME:nvarchar", "TABLE_TYPE:nvarchar" },
                         Tables.Values.Select(t => Row(Name, "dbo", t.Name, "BASE TABLE")));
@@ -140,9 +131,6 @@ namespace SqlServer
                             "COLUMN_DEFAULT:nvarchar", "IS_NULLABLE:nvarchar", "DATA_TYPE:nvarchar", "CHARACTER_MAXIMUM_LENGTH:int" },
                         Tables.Values.SelectMany(t => t.Columns.Select((c, i) => Row(Name, "dbo", t.Name, c.Name, i + 1,
                             c.DefaultText, c.Nullable ? "YES" : "NO", c.Type, c.Length))));
-                case "information_schema.routines":
-                    return new View(new[] { "ROUTINE_SCHEMA:nvarchar", "ROUTINE_NAME:nvarchar", "ROUTINE_TYPE:nvarchar" },
-                        Objects.Where(o => o.Type == "P").Select(o => Row("dbo", o.Name, "PROCEDURE")));
             }
             return null;
         }

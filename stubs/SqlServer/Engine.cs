@@ -72,7 +72,6 @@ namespace SqlServer
 
     public class Select
     {
-        public int? Top;
         public List<(Expr Expr, string Alias)> Items = new List<(Expr, string)>();
         public bool Star;
         public string[] Source;
@@ -126,8 +125,6 @@ namespace SqlServer
                 }).ToList();
                 result.Rows = matching.Select(r => Items.Select(i => i.Expr.Eval(Row(scope, r, database))).ToArray()).ToList();
             }
-            if (Top != null)
-                result.Rows = result.Rows.Take(Top.Value).ToList();
             return result;
         }
 
@@ -233,8 +230,6 @@ namespace SqlServer
                 case "IF": return If();
                 case "BEGIN":
                     Take();
-                    if (Next.Is("TRAN") || Next.Is("TRANSACTION") || Next.Is("TRY") || Next.Is("CATCH"))
-                        return SkipUnknown();
                     var block = new List<Action<Context>>();
                     while (!Accept("END"))
                     {
@@ -256,7 +251,7 @@ namespace SqlServer
                 {
                     var what = Peek(1);
                     if (what.Is("TABLE")) return CreateTable();
-                    if (what.Is("INDEX") || what.Is("UNIQUE") || what.Is("CLUSTERED") || what.Is("NONCLUSTERED")) return CreateIndex();
+                    if (what.Is("INDEX") || what.Is("CLUSTERED") || what.Is("NONCLUSTERED")) return CreateIndex();
                     if (what.Is("TYPE")) return CreateType();
                     if (what.Is("DATABASE")) return CreateDatabase();
                     if (what.Is("LOGIN")) return CreateLogin();
@@ -384,22 +379,6 @@ namespace SqlServer
                 Expect("NULL");
                 return new IsNull { Operand = left, Not = not };
             }
-            var negated = Accept("NOT");
-            if (Accept("LIKE"))
-            {
-                Condition like = new Like { Operand = left, Pattern = Value() };
-                return negated ? new Not { Operand = like } : like;
-            }
-            if (Accept("IN"))
-            {
-                ExpectSymbol("(");
-                var items = new List<Expr> { Value() };
-                while (AcceptSymbol(",")) items.Add(Value());
-                ExpectSymbol(")");
-                Condition @in = new InList { Operand = left, Items = items };
-                return negated ? new Not { Operand = @in } : @in;
-            }
-            if (negated) throw Syntax();
             var op = Next;
             if (op.Kind != TokenKind.Symbol || !new[] { "=", "<>", "!=", "<", ">", "<=", ">=", "!<", "!>" }.Contains(op.Text))
                 throw Syntax();
@@ -470,13 +449,6 @@ namespace SqlServer
         {
             Expect("SELECT");
             var select = new Select();
-            Accept("DISTINCT");
-            if (Accept("TOP"))
-            {
-                var parenthesized = AcceptSymbol("(");
-                select.Top = int.Parse(Take().Text, CultureInfo.InvariantCulture);
-                if (parenthesized) ExpectSymbol(")");
-            }
             if (AcceptSymbol("*"))
             {
                 select.Star = true;
@@ -664,16 +636,9 @@ namespace SqlServer
             var key = new KeyDefinition();
             if (Accept("CONSTRAINT"))
                 key.Name = Identifier();
-            if (Accept("UNIQUE"))
-            {
-                key = null;
-            }
-            else
-            {
-                Expect("PRIMARY");
-                Expect("KEY");
-            }
-            if (Accept("NONCLUSTERED") && key != null) key.Clustered = false;
+            Expect("PRIMARY");
+            Expect("KEY");
+            if (Accept("NONCLUSTERED")) key.Clustered = false;
             else Accept("CLUSTERED");
             if (Next.IsSymbol("("))
             {
@@ -682,13 +647,13 @@ namespace SqlServer
                 {
                     var name = Identifier();
                     if (!Accept("ASC")) Accept("DESC");
-                    key?.Columns.Add(name);
+                    key.Columns.Add(name);
                 } while (AcceptSymbol(","));
                 ExpectSymbol(")");
             }
             else if (column != null)
             {
-                key?.Columns.Add(column);
+                key.Columns.Add(column);
             }
             return key;
         }
@@ -715,12 +680,11 @@ namespace SqlServer
                     column.Nullable = false;
                     if (Next.IsSymbol("(")) SkipParenthesized();
                 }
-                else if (Next.Is("PRIMARY") || Next.Is("UNIQUE") || Next.Is("CONSTRAINT"))
+                else if (Next.Is("PRIMARY") || Next.Is("CONSTRAINT"))
                 {
-                    var key = Key(column.Name);
-                    if (key != null) { keys.Add(key); column.Nullable = false; }
+                    keys.Add(Key(column.Name));
+                    column.Nullable = false;
                 }
-                else if (Accept("COLLATE")) Identifier();
                 else break;
             }
             return column;
@@ -781,7 +745,7 @@ namespace SqlServer
                 if (Next.Is("CONSTRAINT") || Next.Is("PRIMARY"))
                 {
                     var key = Key(null);
-                    change = (context, database, table) => { if (key != null) AddKey(database, table, key); };
+                    change = (context, database, table) => AddKey(database, table, key);
                 }
                 else
                 {
@@ -863,8 +827,6 @@ namespace SqlServer
         {
             Take();
             Take();
-            var ifExists = Next.Is("IF") && Peek(1).Is("EXISTS");
-            if (ifExists) { Take(); Take(); }
             var names = new List<string[]>();
             do names.Add(MultipartName()); while (AcceptSymbol(","));
             return context =>
@@ -876,7 +838,7 @@ namespace SqlServer
                         database.DropTable(table);
                     else if (kind == "procedure" && database.Object(name.Last(), "P") is DbObject procedure)
                         database.Objects.Remove(procedure);
-                    else if (!ifExists)
+                    else
                         throw new SqlError(3701, $"Cannot drop the {kind} '{string.Join(".", name)}', because it does not exist or you do not have permission.");
                 }
             };
@@ -885,7 +847,6 @@ namespace SqlServer
         private Action<Context> CreateIndex()
         {
             Take();
-            Accept("UNIQUE");
             var clustered = Accept("CLUSTERED");
             if (!clustered) Accept("NONCLUSTERED");
             Expect("INDEX");
@@ -901,9 +862,6 @@ namespace SqlServer
             } while (AcceptSymbol(","));
             ExpectSymbol(")");
             if (Accept("INCLUDE")) SkipParenthesized();
-            if (Accept("WHERE")) Condition();
-            if (Accept("WITH")) SkipParenthesized();
-            if (Accept("ON")) Identifier();
             return context =>
             {
                 var database = DatabaseOf(context, name);
@@ -922,9 +880,9 @@ namespace SqlServer
         {
             Take();
             Take();
-            var first = MultipartName();
-            var name = Accept("ON") ? MultipartName() : first.Take(first.Length - 1).ToArray();
-            var indexName = first.Last();
+            var indexName = Identifier();
+            Expect("ON");
+            var name = MultipartName();
             return context =>
             {
                 var database = DatabaseOf(context, name);

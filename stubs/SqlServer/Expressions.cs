@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 
 namespace SqlServer
 {
@@ -81,10 +80,7 @@ namespace SqlServer
             switch (Name.ToUpperInvariant())
             {
                 case "GETDATE":
-                case "SYSDATETIME":
                     return DateTime.Now;
-                case "DB_NAME":
-                    return scope.Database.Name;
                 case "OBJECT_ID":
                     return args[0] == null ? null : scope.Database.ObjectId(args[0].ToString());
                 case "COL_LENGTH":
@@ -99,8 +95,6 @@ namespace SqlServer
                     var column = table?.Find(args[1]?.ToString());
                     return column != null && Names.Same(args[2]?.ToString(), "ColumnId") ? (object)column.ColumnId : null;
                 }
-                case "ISNULL":
-                    return args[0] ?? args[1];
             }
             throw new SqlError(195, $"'{Name}' is not a recognized built-in function name.");
         }
@@ -139,34 +133,6 @@ namespace SqlServer
         public Expr Operand;
         public bool Not;
         public override bool? Eval(Scope scope) => (Operand.Eval(scope) == null) != Not;
-    }
-
-    public class Like : Condition
-    {
-        public Expr Operand, Pattern;
-
-        public override bool? Eval(Scope scope)
-        {
-            var value = Operand.Eval(scope);
-            var pattern = Pattern.Eval(scope);
-            if (value == null || pattern == null)
-                return null;
-            var regex = "^" + Regex.Replace(pattern.ToString(), @"\[[^\]]*\]|%|_|[^\[%_]+", m =>
-                m.Value == "%" ? ".*" : m.Value == "_" ? "." : m.Value.StartsWith("[") ? m.Value : Regex.Escape(m.Value)) + "$";
-            return Regex.IsMatch(value.ToString(), regex, RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        }
-    }
-
-    public class InList : Condition
-    {
-        public Expr Operand;
-        public List<Expr> Items;
-
-        public override bool? Eval(Scope scope)
-        {
-            var value = Operand.Eval(scope);
-            return value == null ? null : (bool?)Items.Any(i => Values.Compare(value, i.Eval(scope)) == 0);
-        }
     }
 
     public class Exists : Condition

@@ -1,7 +1,7 @@
 // Stand-in for SQL Server: a plain TDS server on 127.0.0.1 that SqlClient logs in to with SQL Server
 // Authentication (no encryption is offered, so none is used). It answers PRELOGIN, LOGIN7, SQL
-// batches, RPC calls of sp_executesql (parameterized commands) and transaction requests, which it
-// acknowledges. Each batch is logged to the console, and after each request the databases are
+// batches, RPC calls of sp_executesql (parameterized commands with text parameters) and transaction
+// requests, which it acknowledges. Each batch is logged to the console, and after each request the databases are
 // described in a state file.
 using System;
 using System.Collections.Generic;
@@ -72,16 +72,13 @@ namespace SqlServer
         private void Serve(TcpClient client)
         {
             var session = new Session();
-            string initialDatabase = null;
             try
             {
                 using (client)
                 using (var stream = client.GetStream())
                 {
-                    while (ReadMessage(stream, out var type, out var status, out var payload))
+                    while (ReadMessage(stream, out var type, out var payload))
                     {
-                        if ((status & 0x18) != 0 && initialDatabase != null)
-                            session.Database = Server.Databases.TryGetValue(initialDatabase, out var reset) ? reset : session.Database;
                         var response = new Tokens();
                         switch (type)
                         {
@@ -89,7 +86,7 @@ namespace SqlServer
                                 WriteMessage(stream, PreloginResponse());
                                 continue;
                             case 0x10:
-                                initialDatabase = Login(payload, session, response);
+                                Login(payload, session, response);
                                 break;
                             case 0x01:
                                 Batch(session, Ucs2(payload, AfterHeaders(payload), payload.Length - AfterHeaders(payload)), null, response, false);
@@ -99,9 +96,6 @@ namespace SqlServer
                                 break;
                             case 0x0E:
                                 Transaction(payload, response);
-                                break;
-                            case 0x06:
-                                response.Done(0xFD, 0x0020, 0);
                                 break;
                             default:
                                 response.Error(0, $"Unsupported TDS message type 0x{type:X2}.");
@@ -122,10 +116,9 @@ namespace SqlServer
 
         #region Messages
 
-        private static bool ReadMessage(Stream stream, out byte type, out byte status, out byte[] payload)
+        private static bool ReadMessage(Stream stream, out byte type, out byte[] payload)
         {
             type = 0;
-            status = 0;
             payload = null;
             var message = new MemoryStream();
             var header = new byte[8];
@@ -134,7 +127,6 @@ namespace SqlServer
                 if (!ReadExactly(stream, header, 8))
                     return false;
                 type = header[0];
-                status |= header[1];
                 var body = new byte[((header[2] << 8) | header[3]) - 8];
                 if (!ReadExactly(stream, body, body.Length))
                     return false;
@@ -215,7 +207,7 @@ namespace SqlServer
         #region Requests
 
         /// <summary>LOGIN7: SQL Server Authentication against the logins of the seed script.</summary>
-        private string Login(byte[] payload, Session session, Tokens response)
+        private void Login(byte[] payload, Session session, Tokens response)
         {
             string Field(int at) => Ucs2(payload, BitConverter.ToUInt16(payload, at), BitConverter.ToUInt16(payload, at + 2) * 2);
             var user = Field(40);
@@ -229,7 +221,7 @@ namespace SqlServer
             {
                 response.Error(18452, "Login failed. The login is from an untrusted domain and cannot be used with Integrated authentication.", 14);
                 response.Done(0xFD, 0x0002, 0);
-                return null;
+                return;
             }
             lock (Server.Sync)
             {
@@ -237,7 +229,7 @@ namespace SqlServer
                 {
                     response.Error(18456, $"Login failed for user '{user}'.", 14);
                     response.Done(0xFD, 0x0002, 0);
-                    return null;
+                    return;
                 }
                 if (databaseName == "")
                     databaseName = "master";
@@ -246,7 +238,7 @@ namespace SqlServer
                     response.Error(4060, $"Cannot open database \"{databaseName}\" requested by the login. The login failed.", 11);
                     response.Error(18456, $"Login failed for user '{user}'.", 14);
                     response.Done(0xFD, 0x0002, 0);
-                    return null;
+                    return;
                 }
                 session.Database = database;
                 session.Login = user;
@@ -257,7 +249,6 @@ namespace SqlServer
             response.EnvChange(4, Tokens.BVarChar(PacketSize.ToString()), Tokens.BVarChar(PacketSize.ToString()));
             response.LoginAck();
             response.Done(0xFD, 0, 0);
-            return databaseName;
         }
 
         private void Batch(Session session, string sql, Dictionary<string, object> parameters, Tokens response, bool inProcedure)
@@ -293,91 +284,40 @@ namespace SqlServer
                 response.Done(0xFF, 0x0002, 0);
         }
 
-        /// <summary>RPC: sp_executesql runs its statement with the named parameters; any other
-        /// procedure is found or refused by name, and its body is not run.</summary>
+        /// <summary>RPC of sp_executesql, as a parameterized SqlCommand sends it: its statement runs
+        /// with the named parameters.</summary>
         private void Rpc(Session session, byte[] payload, Tokens response)
         {
             var reader = new BinaryReader(new MemoryStream(payload));
             reader.ReadBytes(AfterHeaders(payload));
-            var nameLength = reader.ReadUInt16();
-            string procedure = nameLength == 0xFFFF ? (reader.ReadUInt16() == 10 ? "sp_executesql" : "?") : Encoding.Unicode.GetString(reader.ReadBytes(nameLength * 2));
+            if (reader.ReadUInt16() != 0xFFFF || reader.ReadUInt16() != 10)
+                throw new IOException("Only sp_executesql is supported.");
             reader.ReadUInt16();
             var values = new List<(string Name, object Value)>();
             while (reader.BaseStream.Position < reader.BaseStream.Length)
             {
                 var name = Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadByte() * 2));
                 reader.ReadByte();
-                values.Add((name, ReadParameterValue(reader)));
+                values.Add((name, ReadNVarChar(reader)));
             }
 
-            bool failed = false;
-            if (Names.Same(procedure, "sp_executesql") && values.Count > 0)
-            {
-                var parameters = values.Skip(2).ToDictionary(v => v.Name, v => v.Value, StringComparer.OrdinalIgnoreCase);
-                var before = response.Length;
-                Batch(session, values[0].Value?.ToString() ?? "", parameters, response, true);
-                failed = response.HasErrorSince(before);
-            }
-            else
-            {
-                lock (Server.Sync)
-                {
-                    if (session.Database.Object(Names.Last(procedure), "P") == null)
-                    {
-                        response.Error(2812, $"Could not find stored procedure '{procedure}'.");
-                        failed = true;
-                    }
-                }
-            }
+            var parameters = values.Skip(2).ToDictionary(v => v.Name, v => v.Value, StringComparer.OrdinalIgnoreCase);
+            var before = response.Length;
+            Batch(session, values[0].Value?.ToString() ?? "", parameters, response, true);
             response.ReturnStatus(0);
-            response.Done(0xFE, (ushort)(failed ? 0x0002 : 0), 0);
+            response.Done(0xFE, (ushort)(response.HasErrorSince(before) ? 0x0002 : 0), 0);
         }
 
-        private static object ReadParameterValue(BinaryReader reader)
+        /// <summary>An NVARCHAR parameter: the only type the program's commands send.</summary>
+        private static string ReadNVarChar(BinaryReader reader)
         {
             var type = reader.ReadByte();
-            switch (type)
-            {
-                case 0x26: // INTN
-                case 0x68: // BITN
-                {
-                    reader.ReadByte();
-                    var length = reader.ReadByte();
-                    var data = reader.ReadBytes(length);
-                    if (length == 0) return null;
-                    if (type == 0x68) return data[0] != 0;
-                    return length == 8 ? BitConverter.ToInt64(data, 0) : length == 4 ? BitConverter.ToInt32(data, 0) : length == 2 ? BitConverter.ToInt16(data, 0) : (object)(int)data[0];
-                }
-                case 0xE7: // NVARCHAR
-                case 0xA7: // VARCHAR
-                case 0xEF: // NCHAR
-                case 0xAF: // CHAR
-                {
-                    var maxLength = reader.ReadUInt16();
-                    reader.ReadBytes(5);
-                    var encoding = (type == 0xE7 || type == 0xEF) ? Encoding.Unicode : Encoding.GetEncoding(1252);
-                    if (maxLength == 0xFFFF)
-                    {
-                        var total = reader.ReadUInt64();
-                        if (total == ulong.MaxValue) return null;
-                        var data = new MemoryStream();
-                        uint chunk;
-                        while ((chunk = reader.ReadUInt32()) != 0)
-                            data.Write(reader.ReadBytes((int)chunk), 0, (int)chunk);
-                        return encoding.GetString(data.ToArray());
-                    }
-                    var length = reader.ReadUInt16();
-                    return length == 0xFFFF ? null : encoding.GetString(reader.ReadBytes(length));
-                }
-                case 0x63: // NTEXT
-                {
-                    reader.ReadInt32();
-                    reader.ReadBytes(5);
-                    var length = reader.ReadInt32();
-                    return length < 0 ? null : Encoding.Unicode.GetString(reader.ReadBytes(length));
-                }
-            }
-            throw new IOException($"Unsupported parameter type 0x{type:X2}.");
+            var maxLength = reader.ReadUInt16();
+            if (type != 0xE7 || maxLength == 0xFFFF)
+                throw new IOException($"Unsupported parameter type 0x{type:X2}.");
+            reader.ReadBytes(5);
+            var length = reader.ReadUInt16();
+            return length == 0xFFFF ? null : Encoding.Unicode.GetString(reader.ReadBytes(length));
         }
 
         /// <summary>Transaction requests are acknowledged: begin, commit and rollback change nothing here.</summary>
