@@ -80,19 +80,9 @@ namespace SqlServer
 
         public ResultSet Run(Scope scope)
         {
-            List<Column> columns;
-            List<Dictionary<string, object>> rows;
-            if (Source == null)
-            {
-                columns = new List<Column>();
-                rows = new List<Dictionary<string, object>> { new Dictionary<string, object>() };
-            }
-            else
-            {
-                (columns, rows) = Parser.Rows(scope, Source);
-            }
+            var (columns, rows) = Parser.Rows(scope, Source);
             var database = scope.Database;
-            if (Source != null && Source.Length == 3)
+            if (Source.Length == 3)
                 database = scope.Server.Database(Source[0]);
             var matching = rows.Where(r => Where == null || Where.Eval(Row(scope, r, database)) == true).ToList();
             foreach (var (name, descending) in Enumerable.Reverse(OrderBy))
@@ -464,14 +454,12 @@ namespace SqlServer
                     select.Items.Add((expr, alias));
                 } while (AcceptSymbol(","));
             }
-            if (Accept("FROM"))
+            Expect("FROM");
+            select.Source = MultipartName();
+            if (Next.Kind == TokenKind.Name || (Next.Kind == TokenKind.Word && !Next.Is("WHERE") && !Next.Is("ORDER") && !StatementStarts.Any(Next.Is)))
             {
-                select.Source = MultipartName();
-                if (Next.Kind == TokenKind.Name || (Next.Kind == TokenKind.Word && !Next.Is("WHERE") && !Next.Is("ORDER") && !StatementStarts.Any(Next.Is)))
-                {
-                    Accept("AS");
-                    Identifier();
-                }
+                Accept("AS");
+                Identifier();
             }
             if (Accept("WHERE"))
                 select.Where = Condition();
