@@ -287,7 +287,7 @@ namespace HQ.Connector.Configuration.App.Tests
         }
 
         [Fact]
-        public void AddbLoyalConfiguration_InstallsEveryMigrationAndHook_AndASecondRunEndsTheSame()
+        public void AddbLoyalConfiguration_InstallsEveryMigrationAndHook_AndASecondRunKeepsTheStoredCarts()
         {
             WindowDriver.OnUiThread(() =>
             {
@@ -310,6 +310,12 @@ namespace HQ.Connector.Configuration.App.Tests
                     Assert.All(new[] { "bLoyal_BEFORE_PS_TE_COMMIT_DOC", "bLoyalFindCustomer", "USER_BEFORE_PS_TE_COMMIT_DOC", "USER_AFTER_PS_TE_COMMIT_DOC", "USER_AFTER_PS_TE_UNCOMMIT_DOC" },
                         procedure => Assert.NotNull(store.Object(procedure, "P")));
                     Assert.NotNull(store.Tables["PS_LWY_HIST_EXT"].Find("USER_BLOYAL_CARTUID"));
+                    using (var connection = new SqlConnection(StandIns.ConnectionString(sql)))
+                    using (var command = new SqlCommand("INSERT INTO bLoyalCarts (CartUid, DeviceCode) VALUES ('6f9619ff-8b86-d011-b42d-00c04fc964ff', 'REG1')", connection))
+                    {
+                        connection.Open();
+                        command.ExecuteNonQuery();
+                    }
                     var firstRun = store.Describe();
 
                     driver.Messages.Clear();

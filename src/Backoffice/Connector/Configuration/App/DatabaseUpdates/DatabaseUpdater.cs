@@ -38,32 +38,33 @@ namespace Backoffice.Connector.Configuration.App.DatabaseUpdates
                 var queriesAndInitializations = GetCPCheckUserStoredProceduresQuery();
 
                 // Existence checks and creations share one transaction, so a failed CREATE leaves
-                // none of the hook procedures installed.
-                var transaction = _connection.BeginTransaction();
-
-                foreach (var item in queriesAndInitializations)
+                // none of the hook procedures installed: the transaction is rolled back as it is disposed.
+                using (var transaction = _connection.BeginTransaction())
                 {
-                    bool doesExist = false;
-                    SqlCommand checkExits = new SqlCommand(item.Item1, _connection, transaction);
-
-                    using (SqlDataReader reader = checkExits.ExecuteReader())
+                    foreach (var item in queriesAndInitializations)
                     {
-                        while (reader.Read())
+                        bool doesExist = false;
+                        SqlCommand checkExits = new SqlCommand(item.Item1, _connection, transaction);
+
+                        using (SqlDataReader reader = checkExits.ExecuteReader())
                         {
-                            doesExist = true;
-                            existsStoredProcs = true;
+                            while (reader.Read())
+                            {
+                                doesExist = true;
+                                existsStoredProcs = true;
+                            }
+                        }
+
+                        // Only a missing procedure is created; an existing user hook is left as it is.
+                        if (!doesExist)
+                        {
+                            var initialization = new SqlCommand(item.Item2, _connection, transaction);
+                            initialization.ExecuteNonQuery();
                         }
                     }
 
-                    // Only a missing procedure is created; an existing user hook is left as it is.
-                    if (!doesExist)
-                    {
-                        var initialization = new SqlCommand(item.Item2, _connection, transaction);
-                        initialization.ExecuteNonQuery();
-                    }
+                    transaction.Commit();
                 }
-
-                transaction.Commit();
             }
             catch (Exception ex)
             {
@@ -77,11 +78,12 @@ namespace Backoffice.Connector.Configuration.App.DatabaseUpdates
 
         private void UpdateDatabaseWithMissingMigrations(List<Migration> migrationsList, List<DatabaseVersion> existingVersions)
         {
-            // Every bundled migration is committed on each run, whatever versions are listed in
-            // existingVersions, so scripts need to tolerate being applied again.
+            // Only the bundled migrations whose version is not yet recorded in bLoyalMigrations
+            // are committed; each script records its own version.
             foreach (Migration migration in migrationsList)
             {
-                CommitMigration(migration);
+                if (!existingVersions.Any(v => v.Major == migration.Major && v.Minor == migration.Minor && v.Revision == migration.Revision))
+                    CommitMigration(migration);
             }
         }
 
@@ -95,17 +97,18 @@ namespace Backoffice.Connector.Configuration.App.DatabaseUpdates
                 // GO runs no blank command.
                 var queries = migration.Query.Split(new string[] { "GO" }, StringSplitOptions.RemoveEmptyEntries);
                 // All batches of one migration share this transaction; if any batch throws, the
-                // commit is never reached and the exception propagates, which stops later
-                // migrations from running.
-                var transaction = _connection.BeginTransaction();
-
-                foreach (var query in queries)
+                // commit is never reached, the transaction is rolled back as it is disposed and the
+                // exception propagates, which stops later migrations from running.
+                using (var transaction = _connection.BeginTransaction())
                 {
-                    var command = new SqlCommand(query, _connection, transaction);
-                    command.ExecuteNonQuery();
-                }
+                    foreach (var query in queries)
+                    {
+                        var command = new SqlCommand(query, _connection, transaction);
+                        command.ExecuteNonQuery();
+                    }
 
-                transaction.Commit();
+                    transaction.Commit();
+                }
             }
             catch (Exception ex)
             {
