@@ -141,7 +141,7 @@ Create Table bLoyalCartLineDiscounts (
         /// <summary>
         /// This table is created only when missing, so logged errors survive a rerun. Date takes
         /// the server's local time by default. ExceptionMessage is varchar(225), so a longer
-        /// ERROR_MESSAGE() makes the insert fail rather than get cut short.
+        /// ERROR_MESSAGE() is cut to 225 characters before it is logged.
         /// </summary>
         private string CreatebLoyalExceptionTransactionsTable = @"IF NOT EXISTS(SELECT* FROM INFORMATION_SCHEMA.TABLES where TABLE_NAME = 'bLoyalExceptions' AND TABLE_SCHEMA = 'dbo')
 begin
@@ -433,15 +433,15 @@ SET NOCOUNT ON;
 
 		begin
 		Declare @SequenceNo int;
-		set @SequenceNo = (select Lin_Seq_No from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID); 
+		set @SequenceNo = (select top 1 Lin_Seq_No from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID); 
 		IF (@SequenceNo is null or @SequenceNo = 0)
 			return;
 
-		Delete PS_DOC_LIN_EXT where @SequenceNo = LIN_SEQ_NO_EXT and DOC_ID_EXT = @DocID;
-		Delete PS_DOC_DISC where @SequenceNo = LIN_SEQ_NO and DOC_ID = @DocID;
-		Delete PS_DOC_LIN_PRICE where @SequenceNo = LIN_SEQ_NO and DOC_ID = @DocID;
-		Delete PS_DOC_LIN_LOY where @SequenceNo = LIN_SEQ_NO and DOC_ID = @DocID;
-		Delete PS_DOC_LIN_PROMPT where @SequenceNo = LIN_SEQ_NO and DOC_ID = @DocID;
+		Delete PS_DOC_LIN_EXT where LIN_SEQ_NO_EXT in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID_EXT = @DocID;
+		Delete PS_DOC_DISC where LIN_SEQ_NO in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID = @DocID;
+		Delete PS_DOC_LIN_PRICE where LIN_SEQ_NO in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID = @DocID;
+		Delete PS_DOC_LIN_LOY where LIN_SEQ_NO in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID = @DocID;
+		Delete PS_DOC_LIN_PROMPT where LIN_SEQ_NO in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID = @DocID;
 		Delete PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID;
 	end
 	 
@@ -507,15 +507,18 @@ SET NOCOUNT ON;
 		begin
 			If (@IsSalePrice = 1)
 			begin
-				Update PS_DOC_LIN set PRC = l.SalePrice, EXT_PRC = l.SalePrice, CALC_PRC = l.SalePrice, PRC_OVRD_REAS = @bLoyalReasonCode, ORIG_QTY = l.Quantity, HAS_PRC_OVRD = 'Y' from #TempLineTable l where l.ProductCode = @ItemNo and DOC_ID = @DOCID AND ITEM_NO = @ItemNo and LIN_SEQ_NO = @LineExternalId;
+				Update PS_DOC_LIN set PRC = l.SalePrice, EXT_PRC = l.SalePrice * l.Quantity, CALC_PRC = l.SalePrice, PRC_OVRD_REAS = @bLoyalReasonCode, ORIG_QTY = l.Quantity, HAS_PRC_OVRD = 'Y' from #TempLineTable l where l.ProductCode = @ItemNo and DOC_ID = @DOCID AND ITEM_NO = @ItemNo and LIN_SEQ_NO = @LineExternalId and l.ExternalId = @LineExternalId;
 			End			
 			If (@IsTaxable = 0)
 			begin
 				Update PS_DOC_LIN set TAX_AMT_ALLOC ='0' , NORM_TAX_AMT_ALLOC ='0', IS_TXBL='N' WHERE DOC_ID = @DOCID AND ITEM_NO = @ItemNo and LIN_SEQ_NO = @LineExternalId;
 				Update PS_DOC_HDR set TAX_OVRD_REAS = @bLoyalReasonCode where DOC_ID = @DocID;
 			end			
-			Update PS_DOC_LIN set PRC = cl.Price, CALC_PRC = cl.Price,  ORIG_QTY = cl.Quantity from #TempLineTable cl where ITEM_NO = @ItemNo and DOC_ID = @DocId and cl.ProductCode = @ItemNo and LIN_SEQ_NO = @LineExternalId;
-			Update PS_DOC_LIN_PRICE set UNIT_PRC = cl.Price from #TempLineTable cl where LIN_SEQ_NO = @LineExternalId and DOC_ID = @DocId and cl.ProductCode = @ItemNo; 
+			If (@IsSalePrice = 0)
+			begin
+			Update PS_DOC_LIN set PRC = cl.Price, CALC_PRC = cl.Price,  ORIG_QTY = cl.Quantity from #TempLineTable cl where ITEM_NO = @ItemNo and DOC_ID = @DocId and cl.ProductCode = @ItemNo and LIN_SEQ_NO = @LineExternalId and cl.ExternalId = @LineExternalId;
+			Update PS_DOC_LIN_PRICE set UNIT_PRC = cl.Price from #TempLineTable cl where LIN_SEQ_NO = @LineExternalId and DOC_ID = @DocId and cl.ProductCode = @ItemNo and cl.ExternalId = @LineExternalId; 
+			end
 		end
 	else
 		begin
@@ -523,12 +526,12 @@ SET NOCOUNT ON;
 			If (@NewLineSeqNo is not null)
 			begin
 			Insert Into PS_DOC_LIN (DOC_ID, TKT_NO, STR_ID, STA_ID, STK_LOC_ID, PRC_LOC_ID, QTY_UNIT, LIN_TYP, HAS_PRC_OVRD, Unit_RETL_VAL, EXT_PRC, GROSS_EXT_PRC, CALC_PRC, CALC_EXT_PRC, UNIT_COST, REG_PRC, LIN_GUID, Item_NO, DESCR, ITEM_VEND_NO, QTY_SOLD, UNIT_WEIGHT, PRC, PRESUMED_COST, LIN_SEQ_NO, CATEG_COD, SUBCAT_COD, DIM_1_UPR, DIM_2_UPR, DIM_3_UPR) 
-			(select @DocID, @TKTNo, @StoreCode, @DeviceCode, @ItemStockLocationId, @ItemPriceLocationId, i.STK_UNIT, 'S', 'Y', c.Price, c.Price, c.Price, c.Price, c.Price, c.Cost, i.REG_PRC, NEWID(), i.ITEM_NO, i.DESCR, i.ITEM_VEND_NO ,c.Quantity, c.Weight, c.Price, c.Price, @NewLineSeqNo, i.CATEG_COD, i.SUBCAT_COD, c.ProductDimension1, c.ProductDimension2, c.ProductDimension3 from #TempLineTable c join IM_ITEM i on c.ProductCode = i.Item_NO where c.ProductCode = @ItemNo and c.CartUid = @CartUid and i.ITEM_NO = c.ProductCode);
-			Insert Into PS_DOC_LIN_PRICE (DOC_ID, LIN_SEQ_NO, PRC_JUST_STR, QTY_PRCD, UNIT_PRC, DIM_1_UPR, DIM_2_UPR, DIM_3_UPR) select @DocID, @NewLineSeqNo, 'Price-1', l.Quantity, l.Price, l.ProductDimension1, l.ProductDimension2, l.ProductDimension3 from #TempLineTable l where l.CartUid = @CartUid and l.ProductCode = @ItemNo;
+			(select @DocID, @TKTNo, @StoreCode, @DeviceCode, @ItemStockLocationId, @ItemPriceLocationId, i.STK_UNIT, 'S', 'Y', c.Price, c.Price, c.Price, c.Price, c.Price, c.Cost, i.REG_PRC, NEWID(), i.ITEM_NO, i.DESCR, i.ITEM_VEND_NO ,c.Quantity, c.Weight, c.Price, c.Cost, @NewLineSeqNo, i.CATEG_COD, i.SUBCAT_COD, c.ProductDimension1, c.ProductDimension2, c.ProductDimension3 from #TempLineTable c join IM_ITEM i on c.ProductCode = i.Item_NO where c.ProductCode = @ItemNo and c.CartUid = @CartUid and i.ITEM_NO = c.ProductCode and (c.ExternalId = @LineExternalId or @LineExternalId is null));
+			Insert Into PS_DOC_LIN_PRICE (DOC_ID, LIN_SEQ_NO, PRC_JUST_STR, QTY_PRCD, UNIT_PRC, DIM_1_UPR, DIM_2_UPR, DIM_3_UPR) select @DocID, @NewLineSeqNo, 'Price-1', l.Quantity, l.Price, l.ProductDimension1, l.ProductDimension2, l.ProductDimension3 from #TempLineTable l where l.CartUid = @CartUid and l.ProductCode = @ItemNo and (l.ExternalId = @LineExternalId or @LineExternalId is null);
 			end
 		end		
 		begin
-		delete #TempLineTable where ProductCode = @ItemNo and CartUid = @CartUid;
+		delete #TempLineTable where ProductCode = @ItemNo and CartUid = @CartUid and (ExternalId = @LineExternalId or @LineExternalId is null);
 		end
 	end
 	end
@@ -556,8 +559,7 @@ SET NOCOUNT ON;
     while Exists(select * from #TempDiscountTable)
 	begin
 		begin
-		select Top 1 @ProductCode = ProductCode, @IsOrderDiscount = IsOrderDiscount, @DiscountSeqNo = DiscountSequenceNumber from #TempDiscountTable;
-		select Top 1 @DiscountLineExternalId = LIN_SEQ_NO from PS_DOC_LIN where Item_NO = @ProductCode and DOC_ID = @DocID;
+		select Top 1 @ProductCode = ProductCode, @IsOrderDiscount = IsOrderDiscount, @DiscountSeqNo = DiscountSequenceNumber, @DiscountLineExternalId = LineExternalId from #TempDiscountTable;
 		end
 		If (@IsOrderDiscount = 0)
 		begin
@@ -883,7 +885,7 @@ BEGIN
         INSERT INTO bLoyalExceptions
             (StoredProcedureName, ExceptionMessage)
         VALUES
-            ('BeforeCommitDoc', ERROR_MESSAGE());
+            ('BeforeCommitDoc', LEFT(ERROR_MESSAGE(), 225));
 
         THROW;  -- rethrow so calling system knows it failed
 

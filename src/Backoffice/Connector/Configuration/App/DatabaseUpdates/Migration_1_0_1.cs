@@ -96,7 +96,7 @@ SET NOCOUNT ON;
 
 	End Try
 	Begin Catch
-			 Insert into bLoyalExceptions (StoredProcedureName, ExceptionMessage) values ('AfterUncommitDoc', ERROR_MESSAGE());
+			 Insert into bLoyalExceptions (StoredProcedureName, ExceptionMessage) values ('AfterUncommitDoc', LEFT(ERROR_MESSAGE(), 225));
 	End Catch
 End
 GO
@@ -328,7 +328,7 @@ BEGIN
 				UPDATE PS_DOC_LIN
 				SET
 					PRC           = l.SalePrice,
-					EXT_PRC       = l.SalePrice,
+					EXT_PRC       = l.SalePrice * l.Quantity,
 					CALC_PRC      = l.SalePrice,
 					PRC_OVRD_REAS = @bLoyalReasonCode,
 					ORIG_QTY      = l.Quantity,
@@ -339,7 +339,8 @@ BEGIN
 				WHERE l.ProductCode = @ItemNo
 				  AND DOC_ID        = @DocID
 				  AND ITEM_NO       = @ItemNo
-				  AND LIN_SEQ_NO    = @LineExternalId;
+				  AND LIN_SEQ_NO    = @LineExternalId
+				  AND l.ExternalId  = @LineExternalId;
  
 				IF (@DOC_TYP != 'R')
 				BEGIN
@@ -366,7 +367,8 @@ BEGIN
 				WHERE ITEM_NO        = @ItemNo
 				  AND DOC_ID         = @DocID
 				  AND cl.ProductCode = @ItemNo
-				  AND LIN_SEQ_NO     = @LineExternalId;
+				  AND LIN_SEQ_NO     = @LineExternalId
+				  AND cl.ExternalId  = @LineExternalId;
  
 				IF (@DOC_TYP != 'R')
 				BEGIN
@@ -431,7 +433,7 @@ BEGIN
 				i.STK_UNIT, @LIN_TYP, @PriceOverride,
 				c.Price, c.Price, c.Price, c.Price, c.Price,
 				c.Cost, i.REG_PRC, NEWID(), i.ITEM_NO, i.DESCR,
-				i.ITEM_VEND_NO, c.Quantity, c.Weight, c.Price, c.Price,
+				i.ITEM_VEND_NO, c.Quantity, c.Weight, c.Price, c.Cost,
 				@LineExternalId, i.CATEG_COD, i.SUBCAT_COD,
 				c.ProductDimension1, c.ProductDimension2, c.ProductDimension3,
 				(SELECT CAST(SQL_VARIANT_PROPERTY(c.Quantity, 'Scale') AS int))
@@ -835,15 +837,15 @@ BEGIN
 	if (@DocType = 'R')
 	begin
 		Declare @SequenceNo int;
-		set @SequenceNo = (select Lin_Seq_No from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID); 
+		set @SequenceNo = (select top 1 Lin_Seq_No from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID); 
 		IF (@SequenceNo is null or @SequenceNo = 0)
 			return;
 
-		Delete PS_DOC_LIN_EXT where @SequenceNo = LIN_SEQ_NO_EXT and DOC_ID_EXT = @DocID;
-		Delete PS_DOC_DISC where @SequenceNo = LIN_SEQ_NO and DOC_ID = @DocID;
-		Delete PS_DOC_LIN_PRICE where @SequenceNo = LIN_SEQ_NO and DOC_ID = @DocID;
-		Delete PS_DOC_LIN_LOY where @SequenceNo = LIN_SEQ_NO and DOC_ID = @DocID;
-		Delete PS_DOC_LIN_PROMPT where @SequenceNo = LIN_SEQ_NO and DOC_ID = @DocID;
+		Delete PS_DOC_LIN_EXT where LIN_SEQ_NO_EXT in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID_EXT = @DocID;
+		Delete PS_DOC_DISC where LIN_SEQ_NO in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID = @DocID;
+		Delete PS_DOC_LIN_PRICE where LIN_SEQ_NO in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID = @DocID;
+		Delete PS_DOC_LIN_LOY where LIN_SEQ_NO in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID = @DocID;
+		Delete PS_DOC_LIN_PROMPT where LIN_SEQ_NO in (select LIN_SEQ_NO from PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID) and DOC_ID = @DocID;
 		Delete PS_DOC_LIN where ITEM_NO = @SnippetProductCode and DOC_ID = @DocID;
 		
 	end
@@ -857,7 +859,7 @@ BEGIN
 	end
 	End Try
 	Begin Catch
-			 Insert into bLoyalExceptions (StoredProcedureName, ExceptionMessage) values ('AfterCommitDoc', ERROR_MESSAGE());
+			 Insert into bLoyalExceptions (StoredProcedureName, ExceptionMessage) values ('AfterCommitDoc', LEFT(ERROR_MESSAGE(), 225));
 	End Catch
 
 END

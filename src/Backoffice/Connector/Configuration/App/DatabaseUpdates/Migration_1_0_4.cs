@@ -142,7 +142,7 @@ BEGIN
 				UPDATE PS_DOC_LIN
 				SET
 					PRC           = l.SalePrice,
-					EXT_PRC       = l.SalePrice,
+					EXT_PRC       = l.SalePrice * l.Quantity,
 					CALC_PRC      = l.SalePrice,
 					PRC_OVRD_REAS = @bLoyalReasonCode,
 					ORIG_QTY      = l.Quantity,
@@ -153,7 +153,8 @@ BEGIN
 				WHERE l.ProductCode = @ItemNo
 				  AND DOC_ID        = @DocID
 				  AND ITEM_NO       = @ItemNo
-				  AND LIN_SEQ_NO    = @LineExternalId;
+				  AND LIN_SEQ_NO    = @LineExternalId
+				  AND l.ExternalId  = @LineExternalId;
 
 				IF (@DOC_TYP != 'R')
 				BEGIN
@@ -180,7 +181,8 @@ BEGIN
 				WHERE ITEM_NO        = @ItemNo
 				  AND DOC_ID         = @DocID
 				  AND cl.ProductCode = @ItemNo
-				  AND LIN_SEQ_NO     = @LineExternalId;
+				  AND LIN_SEQ_NO     = @LineExternalId
+				  AND cl.ExternalId  = @LineExternalId;
 
 				IF (@DOC_TYP != 'R')
 				BEGIN
@@ -245,7 +247,7 @@ BEGIN
 				i.STK_UNIT, @LIN_TYP, @PriceOverride,
 				c.Price, c.Price, c.Price, c.Price, c.Price,
 				c.Cost, i.REG_PRC, NEWID(), i.ITEM_NO, i.DESCR,
-				i.ITEM_VEND_NO, c.Quantity, c.Weight, c.Price, c.Price,
+				i.ITEM_VEND_NO, c.Quantity, c.Weight, c.Price, c.Cost,
 				@LineExternalId, i.CATEG_COD, i.SUBCAT_COD,
 				c.ProductDimension1, c.ProductDimension2, c.ProductDimension3,
 				(SELECT CAST(SQL_VARIANT_PROPERTY(c.Quantity, 'Scale') AS int))

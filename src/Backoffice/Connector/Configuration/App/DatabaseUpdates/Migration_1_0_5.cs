@@ -561,7 +561,7 @@ BEGIN
         IF (@DocType = 'R')
         BEGIN
             DECLARE @SequenceNo int;
-            SET @SequenceNo = (SELECT Lin_Seq_No FROM PS_DOC_LIN
+            SET @SequenceNo = (SELECT TOP 1 Lin_Seq_No FROM PS_DOC_LIN
                                WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID);
             IF (@SequenceNo IS NULL OR @SequenceNo = 0)
             BEGIN
@@ -569,11 +569,11 @@ BEGIN
                 RETURN;
             END
 
-            DELETE PS_DOC_LIN_EXT    WHERE @SequenceNo = LIN_SEQ_NO_EXT AND DOC_ID_EXT = @DocID;
-            DELETE PS_DOC_DISC       WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID = @DocID;
-            DELETE PS_DOC_LIN_PRICE  WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID = @DocID;
-            DELETE PS_DOC_LIN_LOY    WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID = @DocID;
-            DELETE PS_DOC_LIN_PROMPT WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID = @DocID;
+            DELETE PS_DOC_LIN_EXT    WHERE LIN_SEQ_NO_EXT IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID_EXT = @DocID;
+            DELETE PS_DOC_DISC       WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID = @DocID;
+            DELETE PS_DOC_LIN_PRICE  WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID = @DocID;
+            DELETE PS_DOC_LIN_LOY    WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID = @DocID;
+            DELETE PS_DOC_LIN_PROMPT WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID = @DocID;
             DELETE PS_DOC_LIN        WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID;
         END
 
@@ -847,13 +847,14 @@ BEGIN
             IF (@IsSalePrice = 1)
             BEGIN
                 UPDATE PS_DOC_LIN WITH (UPDLOCK, ROWLOCK)
-                SET PRC = l.SalePrice, EXT_PRC = l.SalePrice, CALC_PRC = l.SalePrice,
+                SET PRC = l.SalePrice, EXT_PRC = l.SalePrice * l.Quantity, CALC_PRC = l.SalePrice,
                     PRC_OVRD_REAS = @bLoyalReasonCode, ORIG_QTY = l.Quantity,
                     QTY_SOLD = l.Quantity,
                     QTY_DECS = (SELECT CAST(SQL_VARIANT_PROPERTY(l.Quantity, 'Scale') AS int)),
                     HAS_PRC_OVRD = 'Y'
                 FROM #TempLineTable l
-                WHERE l.ProductCode = @ItemNo AND DOC_ID = @DocID AND ITEM_NO = @ItemNo AND LIN_SEQ_NO = @LineExternalId;
+                WHERE l.ProductCode = @ItemNo AND DOC_ID = @DocID AND ITEM_NO = @ItemNo AND LIN_SEQ_NO = @LineExternalId
+                  AND l.ExternalId = @LineExternalId;
 
                 IF (@DOC_TYP != 'R')
                 BEGIN
@@ -872,7 +873,7 @@ BEGIN
                     QTY_DECS = (SELECT CAST(SQL_VARIANT_PROPERTY(cl.Quantity, 'Scale') AS int))
                 FROM #TempLineTable cl
                 WHERE ITEM_NO = @ItemNo AND DOC_ID = @DocID
-                  AND cl.ProductCode = @ItemNo AND LIN_SEQ_NO = @LineExternalId;
+                  AND cl.ProductCode = @ItemNo AND LIN_SEQ_NO = @LineExternalId AND cl.ExternalId = @LineExternalId;
 
                 IF (@DOC_TYP != 'R')
                 BEGIN
@@ -916,7 +917,7 @@ BEGIN
                 i.STK_UNIT, @LIN_TYP, @PriceOverride,
                 c.Price, c.Price, c.Price, c.Price, c.Price,
                 c.Cost, i.REG_PRC, NEWID(), i.ITEM_NO, i.DESCR,
-                i.ITEM_VEND_NO, c.Quantity, c.Weight, c.Price, c.Price,
+                i.ITEM_VEND_NO, c.Quantity, c.Weight, c.Price, c.Cost,
                 @LineExternalId, i.CATEG_COD, i.SUBCAT_COD,
                 c.ProductDimension1, c.ProductDimension2, c.ProductDimension3,
                 (SELECT CAST(SQL_VARIANT_PROPERTY(c.Quantity, 'Scale') AS int))
@@ -1131,7 +1132,7 @@ BEGIN
     SET NOCOUNT ON;
 
     DECLARE @SequenceNo int;
-    SET @SequenceNo = (SELECT Lin_Seq_No FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID);
+    SET @SequenceNo = (SELECT TOP 1 Lin_Seq_No FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID);
 
     INSERT INTO bLoyalExceptions (StoredProcedureName, ExceptionMessage)
     VALUES ('RemoveSnippet', CONCAT('DIAG: DocID=', @DocID, ' SnippetCode=', ISNULL(@SnippetProductCode, 'NULL'), ' SeqNo=', ISNULL(CAST(@SequenceNo AS varchar(10)), 'not found')));
@@ -1139,11 +1140,11 @@ BEGIN
     IF (@SequenceNo IS NULL OR @SequenceNo = 0) RETURN;
 
     BEGIN TRY
-        DELETE PS_DOC_LIN_EXT    WHERE @SequenceNo = LIN_SEQ_NO_EXT AND DOC_ID_EXT = @DocID;
-        DELETE PS_DOC_DISC       WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID     = @DocID;
-        DELETE PS_DOC_LIN_PRICE  WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID     = @DocID;
-        DELETE PS_DOC_LIN_LOY    WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID     = @DocID;
-        DELETE PS_DOC_LIN_PROMPT WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID     = @DocID;
+        DELETE PS_DOC_LIN_EXT    WHERE LIN_SEQ_NO_EXT IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID_EXT = @DocID;
+        DELETE PS_DOC_DISC       WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID     = @DocID;
+        DELETE PS_DOC_LIN_PRICE  WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID     = @DocID;
+        DELETE PS_DOC_LIN_LOY    WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID     = @DocID;
+        DELETE PS_DOC_LIN_PROMPT WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID     = @DocID;
         DELETE PS_DOC_LIN        WHERE ITEM_NO = @SnippetProductCode AND DOC_ID     = @DocID;
     END TRY
     BEGIN CATCH

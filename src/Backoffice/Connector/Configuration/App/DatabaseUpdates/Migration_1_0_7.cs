@@ -118,7 +118,7 @@ BEGIN
         IF (@DocType = 'R')
         BEGIN
             DECLARE @SequenceNo int;
-            SET @SequenceNo = (SELECT Lin_Seq_No FROM PS_DOC_LIN
+            SET @SequenceNo = (SELECT TOP 1 Lin_Seq_No FROM PS_DOC_LIN
                                WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID);
             IF (@SequenceNo IS NULL OR @SequenceNo = 0)
             BEGIN
@@ -126,11 +126,11 @@ BEGIN
                 RETURN;
             END
 
-            DELETE PS_DOC_LIN_EXT    WHERE @SequenceNo = LIN_SEQ_NO_EXT AND DOC_ID_EXT = @DocID;
-            DELETE PS_DOC_DISC       WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID = @DocID;
-            DELETE PS_DOC_LIN_PRICE  WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID = @DocID;
-            DELETE PS_DOC_LIN_LOY    WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID = @DocID;
-            DELETE PS_DOC_LIN_PROMPT WHERE @SequenceNo = LIN_SEQ_NO     AND DOC_ID = @DocID;
+            DELETE PS_DOC_LIN_EXT    WHERE LIN_SEQ_NO_EXT IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID_EXT = @DocID;
+            DELETE PS_DOC_DISC       WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID = @DocID;
+            DELETE PS_DOC_LIN_PRICE  WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID = @DocID;
+            DELETE PS_DOC_LIN_LOY    WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID = @DocID;
+            DELETE PS_DOC_LIN_PROMPT WHERE LIN_SEQ_NO IN (SELECT LIN_SEQ_NO FROM PS_DOC_LIN WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID) AND DOC_ID = @DocID;
             DELETE PS_DOC_LIN        WHERE ITEM_NO = @SnippetProductCode AND DOC_ID = @DocID;
         END
 

@@ -159,7 +159,7 @@ BEGIN
             IF @IsSalePrice = 1
                 UPDATE PS_DOC_LIN WITH (UPDLOCK, ROWLOCK)
                 SET PRC           = @SalePrice,
-                    EXT_PRC       = @SalePrice,
+                    EXT_PRC       = @SalePrice * @Quantity,
                     CALC_PRC      = @SalePrice,
                     PRC_OVRD_REAS = @bLoyalReasonCode,
                     ORIG_QTY      = @Quantity,
@@ -195,6 +195,8 @@ BEGIN
         ELSE
         BEGIN
             -- ── Insert new line (bLoyal-added, not yet in PS_DOC_LIN) ─────────
+            IF @IsSalePrice = 1 SET @Price = @SalePrice;
+
             SET @LinType = ISNULL(NULLIF(
                 (SELECT TOP 1 LIN_TYP FROM PS_DOC_LIN
                  WHERE DOC_ID = @DocID AND ITEM_NO = @ProductCode), ''), 'S');
@@ -214,7 +216,7 @@ BEGIN
                 CASE WHEN @Price != i.PRC_1 THEN 'Y' ELSE 'N' END,
                 @Price, @Price, @Price, @Price, @Price,
                 @Cost, i.REG_PRC, NEWID(), i.ITEM_NO, i.DESCR,
-                i.ITEM_VEND_NO, @Quantity, @Weight, @Price, @Price,
+                i.ITEM_VEND_NO, @Quantity, @Weight, @Price, @Cost,
                 @LineSeqNo, i.CATEG_COD, i.SUBCAT_COD,
                 @Dim1, @Dim2, @Dim3,
                 CAST(SQL_VARIANT_PROPERTY(@Quantity, 'Scale') AS int)

@@ -254,6 +254,8 @@ BEGIN
         END
         ELSE
         BEGIN
+            IF @IsSalePrice = 1 SET @Price = @SalePrice;
+
             SET @LinType = ISNULL(NULLIF(
                 (SELECT TOP 1 LIN_TYP FROM PS_DOC_LIN
                  WHERE DOC_ID = @DocID AND ITEM_NO = @ProductCode), ''), 'S');
@@ -271,12 +273,12 @@ BEGIN
             SELECT
                 @DocID, @TKTNo, @StoreCode, @DeviceCode,
                 @ItemStockLocationId, @ItemPriceLocationId,
-                i.STK_UNIT, @LinType,
+                COALESCE(NULLIF(@QtyUnit, ''), i.STK_UNIT), @LinType,
                 CASE WHEN @Price != COALESCE(i.PRC_1, 0) THEN 'Y' ELSE 'N' END,
                 @Price,
                 @Price * @Quantity, @Price * @Quantity, @Price * @Quantity, @Price * @Quantity,
                 @Price, @Price * @Quantity, @Cost, i.REG_PRC, NEWID(), i.ITEM_NO, i.DESCR,
-                i.ITEM_VEND_NO, @Quantity, @Quantity, @Quantity, @Weight, @Price, @Price,
+                i.ITEM_VEND_NO, @Quantity, @Quantity, @Quantity, @Weight, @Price, @Cost,
                 @LineSeqNo, i.CATEG_COD, i.SUBCAT_COD,
                 @Dim1, @Dim2, @Dim3,
                 CAST(SQL_VARIANT_PROPERTY(@Quantity, 'Scale') AS int), 'N'

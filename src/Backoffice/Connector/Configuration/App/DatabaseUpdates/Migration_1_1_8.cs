@@ -438,6 +438,8 @@ BEGIN
         END
         ELSE
         BEGIN
+            IF @IsSalePrice = 1 SET @Price = @SalePrice;
+
             SET @LinType = ISNULL(NULLIF(
                 (SELECT TOP 1 LIN_TYP FROM PS_DOC_LIN
                  WHERE DOC_ID = @DocID AND ITEM_NO = @ProductCode), ''), 'S');
@@ -455,12 +457,12 @@ BEGIN
             SELECT
                 @DocID, @TKTNo, @StoreCode, @DeviceCode,
                 @ItemStockLocationId, @ItemPriceLocationId,
-                i.STK_UNIT, @LinType,
+                COALESCE(NULLIF(@QtyUnit, ''), i.STK_UNIT), @LinType,
                 CASE WHEN @Price != COALESCE(i.PRC_1, 0) THEN 'Y' ELSE 'N' END,
                 @Price,
                 @Price * @Quantity, @Price * @Quantity, @Price * @Quantity, @Price * @Quantity,
                 @Price, @Price * @Quantity, @Cost, i.REG_PRC, NEWID(), i.ITEM_NO, i.DESCR,
-                i.ITEM_VEND_NO, @Quantity, @Quantity, @Quantity, @Weight, @Price, @Price,
+                i.ITEM_VEND_NO, @Quantity, @Quantity, @Quantity, @Weight, @Price, @Cost,
                 @LineSeqNo, i.CATEG_COD, i.SUBCAT_COD,
                 @Dim1, @Dim2, @Dim3,
                 CAST(SQL_VARIANT_PROPERTY(@Quantity, 'Scale') AS int), 'N'
@@ -492,7 +494,7 @@ BEGIN
         SET TAX_AMT_ALLOC      = '0',
             NORM_TAX_AMT_ALLOC = '0',
             IS_TXBL            = 'N',
-            PRC_OVRD_REAS      = @bLoyalReasonCode
+            PRC_OVRD_REAS      = CASE WHEN ISNULL(HAS_PRC_OVRD, 'N') = 'Y' THEN PRC_OVRD_REAS ELSE @bLoyalReasonCode END
         WHERE DOC_ID = @DocID
           AND LIN_SEQ_NO NOT IN (SELECT Seq FROM @ReturnLines);
 

@@ -1066,13 +1066,13 @@ BEGIN
             SELECT
                 @DocID, @TKTNo, @StoreCode, @DeviceCode,
                 @ItemStockLocationId, @ItemPriceLocationId,
-                i.STK_UNIT, @LinType,
+                COALESCE(NULLIF(@QtyUnit, ''), i.STK_UNIT), @LinType,
                 CASE WHEN @IsSalePrice = 0 AND @Price != COALESCE(i.PRC_1, 0) THEN 'Y' ELSE 'N' END,
                 CASE WHEN @IsSalePrice = 0 AND @Price != COALESCE(i.PRC_1, 0) THEN NULLIF(@bLoyalReasonCode, '') END,
                 @InsertPrice,
                 @InsertPrice * @Quantity, @InsertPrice * @Quantity, @InsertPrice * @Quantity, @InsertPrice * @Quantity,
                 @InsertPrice, @InsertPrice * @Quantity, @Cost, i.REG_PRC, NEWID(), i.ITEM_NO, i.DESCR,
-                i.ITEM_VEND_NO, @Quantity, @Quantity, @Quantity, @Weight, @InsertPrice, @InsertPrice,
+                i.ITEM_VEND_NO, @Quantity, @Quantity, @Quantity, @Weight, @InsertPrice, @Cost,
                 @LineSeqNo, i.CATEG_COD, i.SUBCAT_COD,
                 @Dim1, @Dim2, @Dim3,
                 CAST(SQL_VARIANT_PROPERTY(@Quantity, 'Scale') AS int), 'N'
@@ -1110,7 +1110,7 @@ BEGIN
                     INSERT INTO PS_DOC_LIN_PRICE (DOC_ID, LIN_SEQ_NO, PRC_JUST_STR, QTY_PRCD, UNIT_PRC, DIM_1_UPR, DIM_2_UPR, DIM_3_UPR)
                     VALUES (@DocID, @LineSeqNo, 'Price-1', @Quantity, @InsertPrice, @Dim1, @Dim2, @Dim3);
 
-                IF @Dim1 IS NOT NULL AND @Dim1 != ''
+                IF @Dim1 IS NOT NULL AND @Dim1 != '' AND @Dim1 != '*'
                     IF NOT EXISTS (SELECT 1 FROM PS_DOC_LIN_CELL WHERE DOC_ID = @DocID AND LIN_SEQ_NO = @LineSeqNo)
                         INSERT INTO PS_DOC_LIN_CELL (DOC_ID, LIN_SEQ_NO, DIM_1_UPR, DIM_2_UPR, DIM_3_UPR, QTY_SOLD, ORIG_QTY, QTY_TO_REL)
                         VALUES (@DocID, @LineSeqNo, @Dim1, @Dim2, @Dim3, @Quantity, @Quantity, @Quantity);
@@ -1129,7 +1129,7 @@ BEGIN
         SET TAX_AMT_ALLOC      = '0',
             NORM_TAX_AMT_ALLOC = '0',
             IS_TXBL            = 'N',
-            PRC_OVRD_REAS      = @bLoyalReasonCode
+            PRC_OVRD_REAS      = CASE WHEN ISNULL(HAS_PRC_OVRD, 'N') = 'Y' THEN PRC_OVRD_REAS ELSE @bLoyalReasonCode END
         WHERE DOC_ID = @DocID
           AND LIN_SEQ_NO NOT IN (SELECT Seq FROM @ReturnLines);
 
