@@ -102,11 +102,15 @@ namespace HQ.Connector.Configuration.App.Tests
         }
 
         [Fact]
-        public void Get_WithNoFileOrARequiredElementMissing_GivesTheDefaults()
+        public void Get_WithNoFileAFreshFileOrARequiredElementMissing_GivesTheDefaults()
         {
             AssertDefaults(_repository.Get());
 
             _repository.CreateConnectorSettingFile();
+            Assert.Equal("https://domain.bloyal.com", _repository.Get().DEFAULT_DOMAINURL);
+            // The window shows that default for the fresh file, and nothing counts as changed.
+            Assert.True(new Configurations().IsEqual(new ConfigurationMember { DOMAIN_URL = "https://domain.bloyal.com" }));
+
             _repository.SaveConfiguration(Member());
             var xdoc = new XmlDocument();
             xdoc.Load(_repository.ConfigurationFilePath());

@@ -385,9 +385,12 @@ namespace HQ.Connector.Configuration.App.Tests
                         Assert.True(System.DateTime.Parse(driver.Text("lblNextSyncTimeVal")) > System.DateTime.Now);
 
                         driver.Field<Label>("lblNextSyncTimeVal").Text = string.Empty;
+                        var refreshedOn = 0;
+                        driver.Field<Label>("lblNextSyncTimeVal").TextChanged += (sender, e) => refreshedOn = System.Threading.Thread.CurrentThread.ManagedThreadId;
                         driver.Call("timer_Elapsed", null, null);
                         driver.PumpUntil(() => driver.Text("lblNextSyncTimeVal") != string.Empty);
                         Assert.Equal("Next Sync Time:", driver.Text("lblNextSyncTime"));
+                        Assert.Equal(System.Threading.Thread.CurrentThread.ManagedThreadId, refreshedOn);
 
                         driver.Click("serviceStopbtn_Click", () => true);
                         Assert.Equal("Stopped", File.ReadAllText(state));

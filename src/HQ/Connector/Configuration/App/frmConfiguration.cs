@@ -231,9 +231,10 @@ namespace HQ.Connector.Configuration.App
         {
             // This skips the check when the saved configuration lacks the login domain or the
             // access key.
-            if (_configurations != null && !string.IsNullOrWhiteSpace(_configurations.LOGIN_DOMAIN) && !string.IsNullOrWhiteSpace(_configurations.ACCESS_KEY))
+            // The check reads and writes the window's controls, so it runs on the window's thread.
+            if (IsHandleCreated && _configurations != null && !string.IsNullOrWhiteSpace(_configurations.LOGIN_DOMAIN) && !string.IsNullOrWhiteSpace(_configurations.ACCESS_KEY))
             {
-                await GetServiceStatusAsync().ConfigureAwait(true);
+                await ((Task)Invoke(new Func<Task>(GetServiceStatusAsync))).ConfigureAwait(true);
             }
         }
 
@@ -427,9 +428,9 @@ namespace HQ.Connector.Configuration.App
                 _configurationRepository.CreateConnectorSettingFile();
                 //Create a new access key and save it                
                 string accessKey = await CreatebLoyalAccessKeyAsync().ConfigureAwait(true);
-                // This fails when no new key was issued. GetAccessKeyAsync has already shown the
-                // reason.
-                if (string.IsNullOrWhiteSpace(accessKey) || string.IsNullOrWhiteSpace(_bLoyalAccessApiKey))
+                // This fails when no new key was issued, or when the connection test with the new
+                // key failed. GetAccessKeyAsync has already shown why no key was issued.
+                if (string.IsNullOrWhiteSpace(accessKey) || string.IsNullOrWhiteSpace(_bLoyalAccessApiKey) || !_configurations.IS_BLOYAL_SETTINGS_TESTPASS)
                 {
                     lblbLoyalApiTestValue.Text = "Fail";
                     lblbLoyalApiTestValue.ForeColor = Color.Red;
@@ -490,8 +491,8 @@ namespace HQ.Connector.Configuration.App
                 // and GetConnectorContextInfoAsync authenticate with _bLoyalAccessApiKey rather
                 // than with a parameter.
                 _bLoyalAccessApiKey = accessKey;
-                // The result is not checked here. The test updates the status label, the pass flag
-                // and the key type by itself.
+                // The result is checked by lockBtn_Click through the pass flag. The test updates the
+                // status label, the pass flag and the key type by itself.
                 await TestbLoyalConnectionAsync(false).ConfigureAwait(true);
             }
             catch (ApiException ex)

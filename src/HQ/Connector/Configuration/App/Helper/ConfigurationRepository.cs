@@ -13,8 +13,8 @@ namespace HQ.Connector.Configuration.App.Helper
     {
         private static void SetupResolver()
         {
-            // Each call adds another subscription. Every one returns the same assembly, so
-            // repeated subscriptions resolve identically.
+            // The handler is removed before it is added, so repeated calls keep one subscription.
+            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomainOnAssemblyResolve;
             AppDomain.CurrentDomain.AssemblyResolve += CurrentDomainOnAssemblyResolve;
         }
         private static Assembly CurrentDomainOnAssemblyResolve(object sender, ResolveEventArgs args)
@@ -48,7 +48,6 @@ namespace HQ.Connector.Configuration.App.Helper
                 configurations.API_KEY = xdoc.DocumentElement.SelectSingleNode("API_KEY").InnerText;
                 configurations.DOMAIN_URL = xdoc.DocumentElement.SelectSingleNode("DomainUrl").InnerText;
                 configurations.DEFAULT_DOMAINURL = !string.IsNullOrWhiteSpace(xdoc.DocumentElement.SelectSingleNode("DomainUrl").InnerText) ? xdoc.DocumentElement.SelectSingleNode("DomainUrl").InnerText : "https://domain.bloyal.com";
-                configurations.DEFAULT_DOMAINURL = xdoc.DocumentElement.SelectSingleNode("DomainUrl").InnerText;
                 configurations.CONNECTOR_KEY = HQ.Connector.Configuration.App.Model.Constants.BLOYAL_POS_CONNECTOR_KEY;
                 configurations.PROVISION_SESSION_KEY = xdoc.DocumentElement.SelectSingleNode("PROVISION_SESSION_KEY")?.InnerText ?? "";
                 configurations.API_KEY_TYPE = xdoc.DocumentElement.SelectSingleNode("API_KEY_TYPE")?.InnerText ?? "";

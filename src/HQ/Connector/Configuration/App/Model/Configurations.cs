@@ -23,8 +23,8 @@ namespace HQ.Connector.Configuration.App.Model
         }
 
         /// <summary>
-        /// True when the values that the settings window edits equal those of the saved settings
-        /// file, so nothing is left unsaved. A missing value and an empty one count as equal.
+        /// True when the values that the settings window edits equal those it loads from the saved
+        /// settings file, so nothing is left unsaved. A missing value and an empty one count as equal.
         /// </summary>
         public bool IsEqual(ConfigurationMember configuration)
         {
@@ -32,7 +32,7 @@ namespace HQ.Connector.Configuration.App.Model
             return Same(saved.ACCESS_KEY, configuration.ACCESS_KEY)
                 && Same(saved.LOGIN_DOMAIN, configuration.LOGIN_DOMAIN)
                 && Same(saved.API_KEY, configuration.API_KEY)
-                && Same(saved.DOMAIN_URL, configuration.DOMAIN_URL)
+                && Same(saved.DEFAULT_DOMAINURL, configuration.DOMAIN_URL)
                 && Same(saved.PROVISION_SESSION_KEY, configuration.PROVISION_SESSION_KEY)
                 && Same(saved.API_KEY_TYPE, configuration.API_KEY_TYPE)
                 && saved.IS_COUNTERPOINT_STORED_PROCEDURES_INSTALLED == configuration.IS_COUNTERPOINT_STORED_PROCEDURES_INSTALLED
