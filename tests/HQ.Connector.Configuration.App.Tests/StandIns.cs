@@ -38,6 +38,17 @@ namespace HQ.Connector.Configuration.App.Tests
         public static string ConnectionString(TdsServer server, string password = SqlPassword) =>
             $"Data Source={DataSource(server)};Initial Catalog=STORE;User ID={SqlUser};Password={password}";
 
+        /// <summary>Runs one statement on the stand-in's STORE database through a new connection.</summary>
+        public static void Execute(TdsServer server, string statement)
+        {
+            using (var connection = new System.Data.SqlClient.SqlConnection(ConnectionString(server)))
+            using (var command = new System.Data.SqlClient.SqlCommand(statement, connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+        }
+
         /// <summary>The Domain URL that points the window at the loyalty service stand-in.</summary>
         public static string LoyaltyUrl => Loyalty.Value.BaseUrl.TrimEnd('/');
 

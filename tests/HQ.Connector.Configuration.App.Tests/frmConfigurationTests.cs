@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Data.SqlClient;
 using System.Net.Http;
 using System.Windows.Forms;
 using HQ.Connector.Configuration.App.Helper;
@@ -158,12 +157,7 @@ namespace HQ.Connector.Configuration.App.Tests
                         Lock(driver);
                         FillDatabase(driver, sql, StandIns.SqlPassword);
                         driver.Click("bLoyalConfigurationBtn_Click", () => driver.Messages.Any());
-                        using (var connection = new SqlConnection(StandIns.ConnectionString(sql)))
-                        using (var command = new SqlCommand("INSERT INTO bLoyalConfiguration (bLoyalCounterpointGiftCardTenderCode, bLoyalCounterpointLoyaltyTenderCode) VALUES ('GC', 'LOY')", connection))
-                        {
-                            connection.Open();
-                            command.ExecuteNonQuery();
-                        }
+                        StandIns.Execute(sql, "INSERT INTO bLoyalConfiguration (bLoyalCounterpointGiftCardTenderCode, bLoyalCounterpointLoyaltyTenderCode) VALUES ('GC', 'LOY')");
 
                         driver.Click("SaveConfigurationBtn_Click", () => driver.Window.IsDisposed);
                     }
@@ -310,12 +304,7 @@ namespace HQ.Connector.Configuration.App.Tests
                     Assert.All(new[] { "bLoyal_BEFORE_PS_TE_COMMIT_DOC", "bLoyalFindCustomer", "USER_BEFORE_PS_TE_COMMIT_DOC", "USER_AFTER_PS_TE_COMMIT_DOC", "USER_AFTER_PS_TE_UNCOMMIT_DOC" },
                         procedure => Assert.NotNull(store.Object(procedure, "P")));
                     Assert.NotNull(store.Tables["PS_LWY_HIST_EXT"].Find("USER_BLOYAL_CARTUID"));
-                    using (var connection = new SqlConnection(StandIns.ConnectionString(sql)))
-                    using (var command = new SqlCommand("INSERT INTO bLoyalCarts (CartUid, DeviceCode) VALUES ('6f9619ff-8b86-d011-b42d-00c04fc964ff', 'REG1')", connection))
-                    {
-                        connection.Open();
-                        command.ExecuteNonQuery();
-                    }
+                    StandIns.Execute(sql, "INSERT INTO bLoyalCarts (CartUid, DeviceCode) VALUES ('6f9619ff-8b86-d011-b42d-00c04fc964ff', 'REG1')");
                     var firstRun = store.Describe();
 
                     driver.Messages.Clear();
