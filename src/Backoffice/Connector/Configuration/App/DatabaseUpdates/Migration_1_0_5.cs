@@ -98,7 +98,7 @@ namespace Backoffice.Connector.Configuration.App.DatabaseUpdates
         string MigrationQuery =
             "Insert bLoyalMigrations (Major, Minor, Revision) Values (1, 0, 5);";
 
-        // #1: bLoyalExceptions.ExceptionMessage widened to varchar(2048).
+        // bLoyalExceptions.ExceptionMessage widened to varchar(2048).
         string WidenExceptionMessageColumn = @"
 IF EXISTS (
     SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS
@@ -111,7 +111,7 @@ END
 GO
 ";
 
-        // #2: add clustered surrogate PK to bLoyalConfiguration if missing.
+        // Add clustered surrogate PK to bLoyalConfiguration if missing.
         string AddClusteredIndexTobLoyalConfiguration = @"
 IF NOT EXISTS (
     SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS
@@ -129,7 +129,7 @@ IF NOT EXISTS (
 GO
 ";
 
-        // #3: bLoyalEnabledStations table keyed by (StoreCode, DeviceCode).
+        // bLoyalEnabledStations table keyed by (StoreCode, DeviceCode).
         string AddBLoyalEnabledStationsTable = @"
 IF NOT EXISTS (
     SELECT 1 FROM INFORMATION_SCHEMA.TABLES
@@ -145,7 +145,7 @@ END
 GO
 ";
 
-        // #4a: Change varchar(max) → varchar(255) BEFORE adding indexes (required for SQL Server index key size).
+        // Change varchar(max) → varchar(255) BEFORE adding indexes (required for SQL Server index key size).
         string NarrowGridItemsCodesColumns = @"
 IF EXISTS (
     SELECT 1 FROM INFORMATION_SCHEMA.COLUMNS
@@ -164,7 +164,7 @@ IF EXISTS (
 GO
 ";
 
-        // #4b: Indexes on bLoyalGridItemsCodes.
+        // Indexes on bLoyalGridItemsCodes.
         string AddIndexTobLoyalGridItemsCodesItemNumber = @"
 IF NOT EXISTS (
     SELECT 1 FROM sys.indexes
@@ -196,7 +196,7 @@ END
 GO
 ";
 
-        // #5: IX_bLoyalShipments_CartUid, only when bLoyalShipments exists.
+        // IX_bLoyalShipments_CartUid, only when bLoyalShipments exists.
         string AddIndexTobLoyalShipmentsCartUid = @"
 IF EXISTS (SELECT 1 FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = 'bLoyalShipments')
   AND NOT EXISTS (
@@ -211,7 +211,7 @@ END
 GO
 ";
 
-        // #7: bLoyalExceptions Date index.
+        // bLoyalExceptions Date index.
         string AddIndexTobLoyalExceptionsDate = @"
 IF NOT EXISTS (
     SELECT 1 FROM sys.indexes
@@ -225,7 +225,7 @@ END
 GO
 ";
 
-        // #8a: Primary key on bLoyalCarts.CartUid; also delete any null-CartUid rows first.
+        // Primary key on bLoyalCarts.CartUid; also delete any null-CartUid rows first.
         string AddPrimaryKeyTobLoyalCarts = @"
 DELETE FROM dbo.bLoyalCarts WHERE CartUid IS NULL;
 GO
@@ -245,7 +245,7 @@ IF NOT EXISTS (
 GO
 ";
 
-        // #8b: Composite index on bLoyalCarts(DeviceCode, StoreCode) for cart-lookup hot queries.
+        // Composite index on bLoyalCarts(DeviceCode, StoreCode) for cart-lookup hot queries.
         string AddIndexTobLoyalCartsDeviceStoreCode = @"
 IF EXISTS (
     SELECT 1 FROM sys.indexes
@@ -259,7 +259,7 @@ CREATE NONCLUSTERED INDEX IX_bLoyalCarts_DeviceCode_StoreCode
 GO
 ";
 
-        // #9a: Clustered index on bLoyalCartLines(CartUid); replaces single-column IX_bLoyalCartLines_CartUid.
+        // Clustered index on bLoyalCartLines(CartUid); replaces single-column IX_bLoyalCartLines_CartUid.
         string AddIndexTobLoyalCartLines = @"
 IF NOT EXISTS (
     SELECT 1 FROM sys.indexes
@@ -279,7 +279,7 @@ IF EXISTS (
 GO
 ";
 
-        // #9b: Drop redundant two-column composite index on bLoyalCartLineDiscounts.
+        // Drop redundant two-column composite index on bLoyalCartLineDiscounts.
         string AddIndexTobLoyalCartLineDiscountsDiscountCartComposite = @"
 IF EXISTS (
     SELECT 1 FROM sys.indexes
@@ -310,7 +310,7 @@ IF EXISTS (
 GO
 ";
 
-        // #9c: Clustered index on bLoyalCartGiftAndLoyalty(CartUid).
+        // Clustered index on bLoyalCartGiftAndLoyalty(CartUid).
         string AddIndexTobLoyalCartGiftAndLoyalty = @"
 IF NOT EXISTS (
     SELECT 1 FROM sys.indexes
@@ -330,7 +330,7 @@ IF EXISTS (
 GO
 ";
 
-        // #10a: bLoyalTransactions — (Submitted, CounterpointTicketDate), CounterpointDocId and CartUid indexes.
+        // bLoyalTransactions — (Submitted, CounterpointTicketDate), CounterpointDocId and CartUid indexes.
         string AddIndexTobLoyalTransactionsSubmittedDate = @"
 IF NOT EXISTS (
     SELECT 1 FROM sys.indexes
@@ -375,7 +375,7 @@ END
 GO
 ";
 
-        // #10b: bLoyalVoidedTransactions — same pattern as above.
+        // bLoyalVoidedTransactions — same pattern as above.
         string AddIndexTobLoyalVoidedTransactionsSubmittedDate = @"
 IF NOT EXISTS (
     SELECT 1 FROM sys.indexes
@@ -419,7 +419,7 @@ END
 GO
 ";
 
-        // #10c: bLoyalTransactionGiftAndLoyalty — CartUid and (IsSubmitted, Created) indexes.
+        // bLoyalTransactionGiftAndLoyalty — CartUid and (IsSubmitted, Created) indexes.
         string AddIndexTobLoyalTransactionGiftAndLoyaltyCartUid = @"
 IF NOT EXISTS (
     SELECT 1 FROM sys.indexes
