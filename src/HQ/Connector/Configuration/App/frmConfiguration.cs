@@ -187,9 +187,7 @@ namespace HQ.Connector.Configuration.App
             var serviceUrls = await GetServiceURLAsync(txtLoginDomain.Text, GetDomainURL(), false).ConfigureAwait(true);
             GridService gridService = new GridService(new HttpClient(), serviceUrls.GridApiUrl, _bLoyalAccessApiKey);
 
-            ConnectorCheckinResponse response = null;
-
-            response = await gridService.ConnectorCheckinAsync().ConfigureAwait(true);
+            ConnectorCheckinResponse response = await gridService.ConnectorCheckinAsync().ConfigureAwait(true);
             if (response == null)
             {
                 throw new Exception("bLoyal ConnectorCheckinAsync API is returning null.");
@@ -199,7 +197,7 @@ namespace HQ.Connector.Configuration.App
                 lblNextSyncTime.Text = "Next Sync Time:";
                 // ToLocalTime treats a value of Unspecified kind as UTC. For example, 14:00
                 // returned by the service shows as 09:00 on a machine at UTC-5.
-                lblNextSyncTimeVal.Text = ((response.NextSyncTime.HasValue ? response.NextSyncTime.GetValueOrDefault() : DateTime.UtcNow).ToLocalTime()).ToString();
+                lblNextSyncTimeVal.Text = response.NextSyncTime.Value.ToLocalTime().ToString();
             }
             else
             {
@@ -612,10 +610,7 @@ namespace HQ.Connector.Configuration.App
                 {
                     // The Uri constructor throws for relative or malformed text. For example,
                     // "domain.bloyal.com" with no scheme is rejected.
-                    var uri = new Uri(domainUrltxt.Text);
-                    var _ = uri.Host;
-                    var _2 = uri.Scheme;
-                    var _3 = uri.Port;
+                    new Uri(domainUrltxt.Text);
                 }
                 return true;
             }

@@ -48,7 +48,7 @@ namespace HQ.Connector.Configuration.App.Helper
                 configurations.API_KEY = xdoc.DocumentElement.SelectSingleNode("API_KEY").InnerText;
                 configurations.DOMAIN_URL = xdoc.DocumentElement.SelectSingleNode("DomainUrl").InnerText;
                 configurations.DEFAULT_DOMAINURL = !string.IsNullOrWhiteSpace(xdoc.DocumentElement.SelectSingleNode("DomainUrl").InnerText) ? xdoc.DocumentElement.SelectSingleNode("DomainUrl").InnerText : "https://domain.bloyal.com";
-                configurations.CONNECTOR_KEY = HQ.Connector.Configuration.App.Model.Constants.BLOYAL_POS_CONNECTOR_KEY;
+                configurations.CONNECTOR_KEY = Constants.BLOYAL_POS_CONNECTOR_KEY;
                 configurations.PROVISION_SESSION_KEY = xdoc.DocumentElement.SelectSingleNode("PROVISION_SESSION_KEY")?.InnerText ?? "";
                 configurations.API_KEY_TYPE = xdoc.DocumentElement.SelectSingleNode("API_KEY_TYPE")?.InnerText ?? "";
                 // Only the exact lowercase text "true" counts as true; "True", empty or missing
@@ -86,7 +86,7 @@ namespace HQ.Connector.Configuration.App.Helper
                     IS_NCR_API_TESTPASS = false,
                     IS_WINDOWS_AUTH = true,
                     NCR_Apikey = "YOUR_NCR_API_KEY",
-                    CONNECTOR_KEY = HQ.Connector.Configuration.App.Model.Constants.BLOYAL_POS_CONNECTOR_KEY
+                    CONNECTOR_KEY = Constants.BLOYAL_POS_CONNECTOR_KEY
                 };
             }
         }
@@ -316,8 +316,8 @@ namespace HQ.Connector.Configuration.App.Helper
                 xdoc.DocumentElement.SelectSingleNode("IS_BLOYAL_SETTINGS_TESTPASS").InnerText = configuration.IS_BLOYAL_SETTINGS_TESTPASS.ToString().ToLower();
                 xdoc.DocumentElement.SelectSingleNode("IS_NCR_SETTINGS_TESTPASS").InnerText = configuration.IS_NCR_DATABASE_SETTINGS_TESTPASS.ToString().ToLower();
                 xdoc.DocumentElement.SelectSingleNode("IS_NCR_API_TESTPASS").InnerText = configuration.IS_NCR_API_TESTPASS.ToString().ToLower();
-                xdoc.DocumentElement.SelectSingleNode("GiftCardTenderCode").InnerText = configuration.GiftCardTenderCode?.ToString();
-                xdoc.DocumentElement.SelectSingleNode("LoyaltyTenderCode").InnerText = configuration.LoyaltyTenderCode?.ToString();
+                xdoc.DocumentElement.SelectSingleNode("GiftCardTenderCode").InnerText = configuration.GiftCardTenderCode;
+                xdoc.DocumentElement.SelectSingleNode("LoyaltyTenderCode").InnerText = configuration.LoyaltyTenderCode;
                 xdoc.Save(configurationFileName);
                 return true;
             }
