@@ -44,9 +44,9 @@ namespace Backoffice.Connector.Configuration.App.DatabaseUpdates
                     foreach (var item in queriesAndInitializations)
                     {
                         bool doesExist = false;
-                        SqlCommand checkExits = new SqlCommand(item.Item1, _connection, transaction);
+                        SqlCommand checkExists = new SqlCommand(item.Item1, _connection, transaction);
 
-                        using (SqlDataReader reader = checkExits.ExecuteReader())
+                        using (SqlDataReader reader = checkExists.ExecuteReader())
                         {
                             while (reader.Read())
                             {
