@@ -63,8 +63,5 @@ IF COL_LENGTH('dbo.bLoyalConfiguration', 'LoggingApiUrl') IS NULL
     ALTER TABLE dbo.bLoyalConfiguration ADD LoggingApiUrl varchar(450) NULL;
 GO
 ";
-        public Migration_1_1_10()
-        {
-        }
     }
 }
